@@ -1,0 +1,9 @@
+using MFiles.VAF.MultiserverMode;
+
+namespace DocuSignVaultApp
+{
+	internal class AuthenticationBroadcastDirective : BroadcastDirective
+	{
+		public string AuthenticationData { get; set; }
+	}
+}

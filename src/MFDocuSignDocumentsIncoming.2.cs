@@ -1,0 +1,7 @@
+using DocuSign.eSign.Api;
+using DocuSign.eSign.Model;
+using MFilesAPI;
+
+namespace DocuSignVaultApp
+{
+}
