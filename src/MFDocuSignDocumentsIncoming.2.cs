@@ -1,7 +1,0 @@
-using DocuSign.eSign.Api;
-using DocuSign.eSign.Model;
-using MFilesAPI;
-
-namespace DocuSignVaultApp
-{
-}
