@@ -53,6 +53,14 @@ namespace DocuSignVaultApp
         /// <summary>
         /// IDnow.
         /// </summary>
-        IDnow = 5
+        IDnow = 5,
+        /// <summary>
+        /// Signer held EU Qualified.
+        /// </summary>
+        SignerHeldEUQualified = 6,
+        /// <summary>
+        /// EU Advanced with a one-time password.
+        /// </summary>
+        EUAdvancedOneTimePassword = 7
     }   
 }
