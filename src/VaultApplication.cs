@@ -354,7 +354,7 @@ namespace DocuSignVaultApp
                     // number, which the phone alias check below enforces.
                     bool hasPhoneAuthenticationOrSignatureType = false;
 
-                    if ((groups.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.ECS
+                    if ((groups.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.Sms
                         || groups.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.Phone
                         || groups.propertyList.signatureType == (int)SignatureType.IDnow))
                     {
@@ -656,10 +656,21 @@ namespace DocuSignVaultApp
         private DocuSignTokenProvider TokenProvider => LazyInitializer
             .EnsureInitialized(ref tokenProvider, () =>
                 new DocuSignTokenProvider(
-                    loadUserTokens: CurrentUserId => DocuSignUserTokenStore.Load(CurrentUserId),
-                    getConfiguredUserId: () => CurrentConfiguration().DocuSign_UserId));
+                    requestTokens: CurrentUserId => DocuSignAuthorization.RequestTokens(this, CurrentUserId),
+                    getIntegrationUserId: () => CurrentConfiguration().DocuSign_UserId));
 
         public DocuSignTokens GetIntegrationTokens() { return TokenProvider.GetIntegrationTokens(); }
+
+        /// <summary>
+        /// Asks the cloud function only when nothing is cached or the caller says the user or
+        /// environment changed.
+        /// </summary>
+        private AzureConfiguration GetAzureConfiguration(in bool used)
+        {
+            if (azureConfiguration == null || used)
+                azureConfiguration = MFAzureBridge.CallAzureFunction<AzureConfiguration>(this, "GetAzureConfiguration", new List<KeyValuePair<string, string>>());
+            return azureConfiguration;
+        }
 
         /// <summary>
         /// Metadata structure version captured at start. It is compared on every configuration
