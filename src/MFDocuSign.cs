@@ -6,6 +6,7 @@ using DocuSign.eSign.Api;
 using DocuSign.eSign.Model;
 using DocuSign.eSign.Client;
 using MFiles.VAF.Common;
+using MFiles.VAF.Configuration;
 using System.Globalization;
 using Newtonsoft.Json;
 
@@ -33,12 +34,13 @@ namespace DocuSignVaultApp
         {
             VaultApp = vaultApp;
         }
-        public DocuSignClient GetClient()
+        public DocuSignClient GetClient(DocuSignTokens tokens = null)
         {
-            DocuSignClient client = new DocuSignClient(VaultApp.DocuSignTokens.AccountBaseUri);
+            tokens = tokens ?? VaultApp.DocuSignTokens;
+            DocuSignClient client = new DocuSignClient(tokens.AccountBaseUri);
 
             // Assign the Authorization header with a token from an active user
-            client.Configuration.DefaultHeader.Add("Authorization", "Bearer " + VaultApp.DocuSignTokens.AccessToken);
+            client.Configuration.DefaultHeader.Add("Authorization", "Bearer " + tokens.AccessToken);
 
             return client;
         }
@@ -434,9 +436,9 @@ namespace DocuSignVaultApp
         /// Creates a new DocuSign envelope and returns the DocuSign sender view URL
         /// </summary>
         public String CreateEnvelope(List<Document> documents, String accountId, 
-                                             String subject, String message, ref String envId, ref String statusChanged)
+                                             String subject, String message, DocuSignTokens senderTokens, ref String envId, ref String statusChanged)
         {
-            DocuSignClient client = GetClient();
+            DocuSignClient client = GetClient(senderTokens);
             EnvelopesApi envelopeApi = new EnvelopesApi(client);
 
             EnvelopeDefinition envDef = new EnvelopeDefinition();
@@ -603,7 +605,7 @@ namespace DocuSignVaultApp
 
             DocuSignClient client = GetClient();
             AccountsApi accountsApi = new AccountsApi(client);
-            AccountSignatureProviderResponse accountSignatureProviderResponse = accountsApi.ListSignatureProviders(VaultApp.GetAccount().AccountId);
+            AccountSignatureProviders accountSignatureProviderResponse = accountsApi.ListSignatureProviders(VaultApp.GetAccount().AccountId);
             return accountSignatureProviderResponse.SignatureProviders;
         }
 
