@@ -50,12 +50,13 @@ namespace DocuSignVaultApp
             /// Signer as text.
             /// </summary>
             public int? AccessCode { get; protected set; }
+            public string SignatureTypePassword { get; protected set; }
             //at this point we are using the Value List object ID of the signer
             public int? signerObjectID { get; protected set; }
             public RecipientAuthentication RecipientAuth { get; protected set; }
             public SignatureType SignatureType { get; protected set; }
 
-            public MFDocuSignSigner(MFilesAPI.PropertyValue name, MFilesAPI.PropertyValue email, MFilesAPI.PropertyValue phone, RecipientAuthentication recipientAuth, SignatureType signatureType, Int32 routingOrder, string dynamicPlaceholder, int? accessCode, int additionalSignerPropertyID, int signerObjectID)
+            public MFDocuSignSigner(MFilesAPI.PropertyValue name, MFilesAPI.PropertyValue email, MFilesAPI.PropertyValue phone, RecipientAuthentication recipientAuth, SignatureType signatureType, Int32 routingOrder, string dynamicPlaceholder, int? accessCode, string signatureTypePassword, int additionalSignerPropertyID, int signerObjectID)
             {
                 Name = name.TypedValue.GetValueAsUnlocalizedText();
                 Email = email.TypedValue.GetValueAsUnlocalizedText();
@@ -71,6 +72,7 @@ namespace DocuSignVaultApp
                 RoutingOrder = routingOrder.ToString();
                 DynamicPlaceholder = dynamicPlaceholder;
                 AccessCode = accessCode;
+                SignatureTypePassword = signatureType == SignatureType.EUAdvancedOneTimePassword ? signatureTypePassword : null;
                 SignerGroupPropID = additionalSignerPropertyID;
                 this.signerObjectID = signerObjectID;
 
@@ -127,7 +129,7 @@ namespace DocuSignVaultApp
                     signer.RequireIdLookup = "true";//Knowledge based Authentication uses ID check, with workflowId
                     signer.IdCheckConfigurationName = "ID Check";
                 }
-                // Each of the four signature types below sets a single provider; any other type
+                // Each of the signature types below sets a single provider; any other type
                 // leaves RecipientSignatureProviders unset.
                 if(SignatureType == SignatureType.DSEmail)
                 {
@@ -139,13 +141,13 @@ namespace DocuSignVaultApp
                     signer.RecipientSignatureProviders = new List<RecipientSignatureProvider>();
                     signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, "UniversalSignaturePen_ImageOnly"));
                 }
-                else if (SignatureType == SignatureType.EUAdvanced)
+                else if (SignatureType == SignatureType.EUAdvanced || SignatureType == SignatureType.EUAdvancedOneTimePassword)
                 {
                     signer.RecipientSignatureProviders = new List<RecipientSignatureProvider>();
                     // For EU Advanced the signer's phone number is passed in the provider options,
                     // which is why the constructor also reads the phone for this type.
                     signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, "UniversalSignaturePen_OpenTrust_Hash_TSP",null, 
-                        new RecipientSignatureProviderOptions(null, null, null, null, null, null, PhoneNumber,null)));
+                        new RecipientSignatureProviderOptions(null, null, SignatureTypePassword, null, null, null, PhoneNumber,null)));
                 }
                 else if(SignatureType == SignatureType.IDnow)
                 {
@@ -276,7 +278,7 @@ namespace DocuSignVaultApp
         /// </summary>
         /// <param name="vault">Vault object for constructing the transaction in the server</param>
         /// <param name="MSLUSigners">Signers Lookups object</param>
-        public void AddSigners(MFilesAPI.Vault vault, MFilesAPI.PropertyValue MSLUSigners, RecipientAuthentication recipientAuth, SignatureType signatureType, VaultApplication.SignerPropId propertiesIDOfSigner, int routingOrder, bool ignoreRoutingOrder, int? accessCode, string propertyName, int additionalSignerPropertyID)
+        public void AddSigners(MFilesAPI.Vault vault, MFilesAPI.PropertyValue MSLUSigners, RecipientAuthentication recipientAuth, SignatureType signatureType, VaultApplication.SignerPropId propertiesIDOfSigner, int routingOrder, bool ignoreRoutingOrder, int? accessCode, string signatureTypePassword, string propertyName, int additionalSignerPropertyID)
         {
 
             // Each alias is a property ID, and -1 is treated as unresolved: a missing name or
@@ -393,12 +395,12 @@ namespace DocuSignVaultApp
                 // routing order puts them at 1, alongside any other group whose order is 1.
                 if (!ignoreRoutingOrder)
                 {
-                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, routingOrder + 1, dynamicPlaceholder, accessCode, additionalSignerPropertyID, voObjectID));
+                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, routingOrder + 1, dynamicPlaceholder, accessCode, signatureTypePassword, additionalSignerPropertyID, voObjectID));
                 }
                 else
                 {
                     //if Ignore Routing Order is ticked, we set all signers routing order to 1 (which means all are same order)
-                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, 1, dynamicPlaceholder, accessCode, additionalSignerPropertyID, voObjectID));
+                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, 1, dynamicPlaceholder, accessCode, signatureTypePassword, additionalSignerPropertyID, voObjectID));
                 }
 
                 // Markers are registered in the same order as signers are appended, so a marker's
