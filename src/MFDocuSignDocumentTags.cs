@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using MFiles.VAF.Configuration;
 
 using Aspose.Pdf.Text;
 using Aspose.Pdf;
