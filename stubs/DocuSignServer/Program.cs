@@ -1,4 +1,4 @@
-// Stands in for the DocuSign service and its cloud token functions: runs DocuSignStandIn on 127.0.0.1 until Ctrl+C or stdin closes.
+// Stands in for the DocuSign service and its cloud token functions: runs DocuSignStandIn on 127.0.0.1 until Ctrl+C or SIGTERM.
 //
 // Usage: dotnet run --project stubs/DocuSignServer -- <port> [--data <account.json>]
 //   Azure_Function_Url setting: http://127.0.0.1:<port>/api/  (POST GetToken, GetAzureConfiguration)
@@ -7,7 +7,7 @@
 //   A person's envelopes:  curl "http://127.0.0.1:<port>/people/inbox?email=<e-mail>"
 //   Sign:                  curl -d "envelopeId=<id>&email=<e-mail>" http://127.0.0.1:<port>/people/sign
 //   Decline with a reason: curl -d "envelopeId=<id>&email=<e-mail>&reason=<text>" http://127.0.0.1:<port>/people/decline
-//   Run in the background with stdin held open, e.g.: sleep infinity | dotnet run --project stubs/DocuSignServer -- 8081 &
+//   Run in the background: dotnet run --project stubs/DocuSignServer -- 8787 &
 using System;
 using System.Threading;
 
@@ -30,7 +30,7 @@ namespace DocuSignServer
 				Console.WriteLine("DocuSign stand-in on " + server.BaseUrl + "  functions: " + server.FunctionUrl + "  API: " + server.ApiBaseUri + "  account: " + server.Account.AccountId);
 				var done = new ManualResetEvent(false);
 				Console.CancelKeyPress += (sender, e) => { e.Cancel = true; done.Set(); };
-				new Thread(() => { while (Console.In.ReadLine() != null) { } done.Set(); }) { IsBackground = true }.Start();
+				AppDomain.CurrentDomain.ProcessExit += (sender, e) => done.Set();
 				done.WaitOne();
 			}
 			return 0;
