@@ -134,13 +134,13 @@ namespace MFiles.VAF.Core
 		public TConfiguration LoadConfiguration(Vault vault, bool forceReload)
 		{
 			var configuration = JsonConvert.DeserializeObject<TConfiguration>(ConfManager.LoadText(vault)) ?? new TConfiguration();
-			Walk(configuration, (identifier, attribute, editor) => identifier.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
+			Walk(configuration, (identifier, attribute, editor) => identifier?.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
 			return configuration;
 		}
 
 		protected void ReinitializeMetadataStructureCache(Vault vault)
 		{
-			Walk(Configuration, (identifier, attribute, editor) => identifier.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
+			Walk(Configuration, (identifier, attribute, editor) => identifier?.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
 		}
 
 		protected virtual IEnumerable<ValidationFinding> CustomValidation(Vault vault, TConfiguration configuration) { yield break; }

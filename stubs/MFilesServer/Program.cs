@@ -54,7 +54,10 @@ namespace MFilesServer
 			store = LoadVault(args[0]);
 			Console.WriteLine($"Vault \"{store.Name}\" {store.Session("(server)").GetGUID()}: {store.PropertyDefs.Count} property definitions, {store.ObjectTypes.Count} object types and value lists, {store.Classes.Count} classes, {store.Workflows.Count} workflows, {store.LoginAccounts.Count} login accounts.");
 			foreach (var o in store.Objects)
-				Console.WriteLine($"  {Ref(o.Type, o.ID)} {TypeName(o.Type)} \"{o.Latest.Properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue}\" {State(o.Latest.Properties)}");
+			{
+				var properties = store.Session("(server)").ObjectPropertyOperations.GetProperties(o.Latest.ObjVer);
+				Console.WriteLine($"  {Ref(o.Type, o.ID)} {TypeName(o.Type)} \"{properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue}\" {State(properties)}");
+			}
 			app = new VaultApplication();
 			app.StartOperations(store.Session("(server)"));
 			var definition = app.ApplicationDefinition;
@@ -125,7 +128,7 @@ namespace MFilesServer
 				case "tasks":
 					var now = DateTime.UtcNow.AddMinutes(a.Length > 0 ? double.Parse(a[0], CultureInfo.InvariantCulture) : 0);
 					Console.WriteLine($"Ran {app.TaskManager.RunDueTasks(now)} due task(s) at {now:yyyy-MM-dd HH:mm} UTC.");
-					foreach (var t in app.TaskManager.Tasks.Where(t => t.State == MFTaskState.MFTaskStateWaiting))
+					foreach (var t in app.TaskManager.Tasks.Where(t => t.State == MFTaskState.MFTaskStateWaiting).OrderBy(t => t.ActivationTimeUtc))
 						Console.WriteLine($"  waiting: {t.TaskType} at {t.ActivationTimeUtc:yyyy-MM-dd HH:mm} UTC");
 					break;
 				case "broadcast":
@@ -152,7 +155,7 @@ namespace MFilesServer
 			{
 				user.ObjectPropertyOperations.SetProperty(checkedOut.ObjVer, value);
 				var version = user.ObjectOperations.CheckIn(checkedOut.ObjVer);
-				Console.WriteLine($"Checked in {version.ObjVer}. {State(user.ObjectOperations.GetObjectVersionAndProperties(version.ObjVer).Properties)}");
+				Console.WriteLine($"Checked in {version.ObjVer}. {State(user.ObjectOperations.GetObjectVersionAndProperties(version.ObjVer).Properties)}".Trim());
 			}
 			catch
 			{
@@ -184,7 +187,7 @@ namespace MFilesServer
 		static string State(PropertyValues properties)
 		{
 			var state = properties.SearchForPropertyEx(39, true);
-			return state == null ? "" : $"[{store.DisplayName(38, properties.SearchForPropertyEx(38, true)?.TypedValue.GetLookupID() ?? -1)}: {store.DisplayName(39, state.TypedValue.GetLookupID())}]";
+			return state == null ? "" : $"[{properties.SearchForPropertyEx(38, true)?.TypedValue.DisplayValue}: {state.TypedValue.DisplayValue}]";
 		}
 
 		/// <summary>A value typed as its property definition says: text, number, yes/no, time, or lookup IDs separated by commas.</summary>
