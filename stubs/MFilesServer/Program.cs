@@ -56,7 +56,7 @@ namespace MFilesServer
 			foreach (var o in store.Objects)
 			{
 				var properties = store.Session("(server)").ObjectPropertyOperations.GetProperties(o.Latest.ObjVer);
-				Console.WriteLine($"  {Ref(o.Type, o.ID)} {TypeName(o.Type)} \"{properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue}\" {State(properties)}");
+				Console.WriteLine($"  {Ref(o.Type, o.ID)} {TypeName(o.Type)} \"{properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue}\" {State(properties)}".TrimEnd());
 			}
 			app = new VaultApplication();
 			app.StartOperations(store.Session("(server)"));
