@@ -108,11 +108,11 @@ namespace MFilesAPI
 		public bool IsNULL() => value == null || (value is string s && s.Length == 0) || (value is Lookups l && l.Count == 0);
 
 		public Lookup GetValueAsLookup() => value as Lookup ?? (value as Lookups)?.FirstOrDefault();
+		/// <summary>A new collection on each call, as the server hands out.</summary>
 		public Lookups GetValueAsLookups()
 		{
-			if (value is Lookups l) return l;
 			var result = new Lookups();
-			if (value is Lookup single) result.Add(-1, single);
+			foreach (var l in value as Lookups ?? (value is Lookup single ? new[] { single } : Enumerable.Empty<Lookup>())) result.Add(-1, l.Clone());
 			return result;
 		}
 		public int GetLookupID() => GetValueAsLookup()?.Item ?? -1;
@@ -153,7 +153,8 @@ namespace MFilesAPI
 	{
 		public int IndexOf(int propertyDef) { int i = items.FindIndex(p => p.PropertyDef == propertyDef); return i < 0 ? -1 : i + 1; }
 		public PropertyValue SearchForProperty(int propertyDef) => items.Find(p => p.PropertyDef == propertyDef) ?? throw new KeyNotFoundException("Property " + propertyDef + " not found.");
-		public PropertyValue SearchForPropertyEx(int propertyDef, bool onlyIfNotNull) => items.Find(p => p.PropertyDef == propertyDef && (!onlyIfNotNull || !p.TypedValue.IsNULL()));
+		/// <summary>The object's value of the property, empty or not; when it lacks the property, null or an error.</summary>
+		public PropertyValue SearchForPropertyEx(int propertyDef, bool returnNullIfNotFound) => items.Find(p => p.PropertyDef == propertyDef) ?? (returnNullIfNotFound ? null : SearchForProperty(propertyDef));
 		public bool Exists(int propertyDef) => IndexOf(propertyDef) != -1;
 		/// <summary>Replaces the value of the same property or appends it.</summary>
 		public void Set(PropertyValue value) { int i = IndexOf(value.PropertyDef); if (i == -1) Add(-1, value); else this[i] = value; }

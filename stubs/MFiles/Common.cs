@@ -22,8 +22,13 @@ namespace MFiles.VAF.Common
 		}
 		public static void ReportInfoToEventLog(string message) => ReportToEventLog(message, EventLogEntryType.Information);
 		public static void ReportErrorToEventLog(string message) => ReportToEventLog(message, EventLogEntryType.Error);
-		public static void ReportErrorToEventLog(string message, string details) => ReportErrorToEventLog(message + details);
-		public static void ReportErrorToEventLog(string message, Exception e) => ReportErrorToEventLog(message + "\n" + e.Message);
+		public static void ReportErrorToEventLog(string message, string details) => ReportErrorToEventLog(message.EndsWith("\n") ? message + details : message + ": " + details);
+		/// <summary>The message, then the exception and each inner one.</summary>
+		public static void ReportErrorToEventLog(string message, Exception e)
+		{
+			for (; e != null; e = e.InnerException) message += "\n" + e.GetType().Name + ": " + e.Message;
+			ReportErrorToEventLog(message);
+		}
 		public static void ReportErrorToEventLog(Exception e) => ReportErrorToEventLog(e.Message);
 		public static void ReportErrorMessageToEventLog(string message, Exception e) => ReportErrorToEventLog(message, e);
 	}
@@ -64,8 +69,8 @@ namespace MFiles.VAF.Common
 		public ObjVer ObjVer { get; }
 		public ObjID ObjID => ObjVer.ObjID;
 		public PropertyValues Properties { get; }
-		public string Title => Properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue ?? "";
-		public int Class => Properties.SearchForPropertyEx(100, false)?.TypedValue.GetLookupID() ?? -1;
+		public string Title => Properties.SearchForPropertyEx(0, true)?.TypedValue.DisplayValue ?? "";
+		public int Class => Properties.SearchForPropertyEx(100, true)?.TypedValue.GetLookupID() ?? -1;
 
 		public ObjVerEx(Vault vault, ObjVer objVer)
 		{
@@ -82,7 +87,7 @@ namespace MFiles.VAF.Common
 
 	public static class PropertyValuesExtensionMethods
 	{
-		public static PropertyValue GetProperty(this PropertyValues values, int propertyDef) => values.SearchForPropertyEx(propertyDef, false);
+		public static PropertyValue GetProperty(this PropertyValues values, int propertyDef) => values.SearchForPropertyEx(propertyDef, true);
 		public static PropertyValue GetProperty(this PropertyValues values, MFiles.VAF.Configuration.MFIdentifier propertyDef) => values.GetProperty(propertyDef.ID);
 		public static bool TryGetProperty(this PropertyValues values, int propertyDef, out PropertyValue value) => (value = values.GetProperty(propertyDef)) != null;
 	}

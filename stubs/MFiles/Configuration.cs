@@ -155,20 +155,16 @@ namespace MFiles.VAF.Configuration
 		}
 
 		/// <summary>Reads the stored licence text and decodes it; without a decoder that works, it is never valid.</summary>
-		public virtual void Evaluate(Vault vault, bool throwOnError)
+		public virtual void Evaluate(Vault vault, bool refresh)
 		{
 			var values = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemAdminConfiguration, "License");
 			string text = values.Names.Contains("License") ? (string)values["License"] : "";
-			if (string.IsNullOrEmpty(text))
-			{
-				LicenseStatus = MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled;
-				return;
-			}
 			try
 			{
-				(Decoder ?? throw new FormatException("No licence decoder.")).Decode(text);
+				LicenseStatus = MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled;
+				if (text != "") (Decoder ?? throw new FormatException("No licence decoder.")).Decode(text);
 			}
-			catch (FormatException) when (!throwOnError)
+			catch (FormatException)
 			{
 				LicenseStatus = MFApplicationLicenseStatus.MFApplicationLicenseStatusFormatError;
 			}

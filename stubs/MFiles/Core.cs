@@ -41,7 +41,7 @@ namespace MFiles.VAF
 		public Vault PermanentVault { get; private set; }
 		/// <summary>Settable, so that the application (or a test) places its own licence manager.</summary>
 		public LicenseManagerBase License { get; set; } = new LicenseManagerBase<LicenseContentBase>();
-		public string EventSourceIdentifier { get; set; } = "VaultApplication";
+		public string EventSourceIdentifier => GetType().Assembly.GetName().Name;
 		public TaskManager TaskManager { get; protected set; }
 		public string AuthenticationData { get; private set; }
 

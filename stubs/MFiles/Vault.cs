@@ -98,7 +98,7 @@ namespace MFilesAPI
 			if (propertyDef == 100) return Classes.FirstOrDefault(c => c.ID == item)?.Name;
 			int list = PropertyDefs.FirstOrDefault(d => d.ID == propertyDef)?.ValueList ?? -1;
 			var obj = Objects.FirstOrDefault(o => o.Type == list && o.ID == item);
-			if (obj != null) return obj.Latest.Properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue;
+			if (obj != null) return obj.Latest.Properties.SearchForPropertyEx(0, true)?.TypedValue.DisplayValue;
 			return ValueListItems.FirstOrDefault(v => v.ValueListID == list && v.ID == item)?.Name;
 		}
 	}
@@ -171,8 +171,11 @@ namespace MFilesAPI
 		{
 			var properties = stored.Properties.Clone();
 			foreach (var p in properties)
-				foreach (var l in p.TypedValue.GetValueAsLookups())
+				foreach (var l in p.TypedValue.Value as Lookups ?? (p.TypedValue.Value is Lookup single ? new[] { single } : Enumerable.Empty<Lookup>()))
+				{
+					l.ObjectType = Store.PropertyDefs.FirstOrDefault(d => d.ID == p.PropertyDef)?.ValueList ?? l.ObjectType;
 					l.DisplayValue = Store.DisplayName(p.PropertyDef, l.Item) ?? l.Item.ToString();
+				}
 			var files = new ObjectFiles();
 			foreach (var f in stored.VersionData.Files) files.Add(-1, new ObjectFile { ID = f.ID, Version = f.Version, FileGUID = f.FileGUID, Title = f.Title, Extension = f.Extension, ChangeTimeUtc = f.ChangeTimeUtc, LogicalSize = f.LogicalSize });
 			var data = stored.VersionData;
@@ -182,7 +185,7 @@ namespace MFilesAPI
 				ObjVer = objVer,
 				Properties = properties,
 				Vault = this,
-				VersionData = new ObjectVersion { ObjVer = objVer, Files = files, ObjectCheckedOut = data.ObjectCheckedOut, CheckedOutToUserName = data.CheckedOutToUserName, Title = properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue, Class = properties.SearchForPropertyEx(100, false)?.TypedValue.GetLookupID() ?? -1 }
+				VersionData = new ObjectVersion { ObjVer = objVer, Files = files, ObjectCheckedOut = data.ObjectCheckedOut, CheckedOutToUserName = data.CheckedOutToUserName, Title = properties.SearchForPropertyEx(0, true)?.TypedValue.DisplayValue, Class = properties.SearchForPropertyEx(100, true)?.TypedValue.GetLookupID() ?? -1 }
 			};
 		}
 	}
@@ -317,8 +320,8 @@ namespace MFilesAPI
 			var properties = GetProperties(objVer);
 			return new ObjectVersionWorkflowState
 			{
-				Workflow = properties.SearchForPropertyEx(38, false) ?? new PropertyValue { PropertyDef = 38 },
-				State = properties.SearchForPropertyEx(39, false) ?? new PropertyValue { PropertyDef = 39 }
+				Workflow = properties.SearchForPropertyEx(38, true) ?? new PropertyValue { PropertyDef = 38 },
+				State = properties.SearchForPropertyEx(39, true) ?? new PropertyValue { PropertyDef = 39 }
 			};
 		}
 	}
@@ -413,7 +416,7 @@ namespace MFilesAPI
 				string pattern = "^" + System.Text.RegularExpressions.Regex.Escape((string)wanted).Replace("\\*", ".*").Replace("\\?", ".") + "$";
 				return obj.Latest.VersionData.Files.Any(f => System.Text.RegularExpressions.Regex.IsMatch(f.GetNameForFileSystem(), pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase));
 			}
-			var value = obj.Latest.Properties.SearchForPropertyEx(expression.DataPropertyValuePropertyDef, false)?.TypedValue;
+			var value = obj.Latest.Properties.SearchForPropertyEx(expression.DataPropertyValuePropertyDef, true)?.TypedValue;
 			if (value != null && (value.DataType == MFDataType.MFDatatypeLookup || value.DataType == MFDataType.MFDatatypeMultiSelectLookup))
 			{
 				var items = value.GetValueAsLookups().Select(l => l.Item).ToList();

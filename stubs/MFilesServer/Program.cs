@@ -23,7 +23,7 @@ namespace MFilesServer
 		public Vault Vault { get; set; }
 	}
 
-	static class Program
+	public static class Program
 	{
 		const string Help = @"Commands (an object is its ID for a document, or type-ID, e.g. 101-2):
   config <file.json>               save the configuration (prints the findings; then the update runs)
@@ -56,7 +56,7 @@ namespace MFilesServer
 			foreach (var o in store.Objects)
 			{
 				var properties = store.Session("(server)").ObjectPropertyOperations.GetProperties(o.Latest.ObjVer);
-				Console.WriteLine($"  {Ref(o.Type, o.ID)} {TypeName(o.Type)} \"{properties.SearchForPropertyEx(0, false)?.TypedValue.DisplayValue}\" {State(properties)}".TrimEnd());
+				Console.WriteLine($"  {Ref(o.Type, o.ID)} {TypeName(o.Type)} \"{properties.SearchForPropertyEx(0, true)?.TypedValue.DisplayValue}\" {State(properties)}".TrimEnd());
 			}
 			app = new VaultApplication();
 			app.StartOperations(store.Session("(server)"));
@@ -217,7 +217,7 @@ namespace MFilesServer
 		}
 
 		/// <summary>The vault definition: metadata as the vault names it, and objects with their property values and files.</summary>
-		static VaultStore LoadVault(string path)
+		public static VaultStore LoadVault(string path)
 		{
 			var j = JObject.Parse(File.ReadAllText(path));
 			var vault = new VaultStore { Name = (string)j["Name"] ?? "Sample Vault" };
