@@ -350,7 +350,7 @@ namespace DocuSignVaultApp
                         needSignatureTypePasswordProperty = true;
                     }
 
-                    // ECS or phone authentication and the IDnow signature type all need a phone
+                    // SMS or phone authentication and the IDnow signature type all need a phone
                     // number, which the phone alias check below enforces.
                     bool hasPhoneAuthenticationOrSignatureType = false;
 
