@@ -44,8 +44,8 @@ namespace DocuSignVaultApp
 
             List<TextFragment> hardCodedPlaceholders = new List<TextFragment>();
 
-            // Text absorber for <#D.[1-9]#> placeholders
-            TextFragmentAbsorber hardCodedPlaceholderAbsorber = new TextFragmentAbsorber(@"<#D.[1-9]#>");
+            // Text absorber for <#D.[1-9]#> placeholders and the no-tagging marker <#DN0#>
+            TextFragmentAbsorber hardCodedPlaceholderAbsorber = new TextFragmentAbsorber(@"<#D(.[1-9]|N0)#>");
 
             hardCodedPlaceholderAbsorber.TextSearchOptions = new TextSearchOptions(true);
             hardCodedPlaceholderAbsorber.TextSearchOptions.IgnoreResourceFontErrors = true;

@@ -94,7 +94,7 @@ namespace DocuSignVaultApp.Tests
 		public void Dispose() => Server.Dispose();
 	}
 
-	[Collection("vault")]
+	[Collection("MFTags")]
 	public class JobTests
 	{
 		[Fact]

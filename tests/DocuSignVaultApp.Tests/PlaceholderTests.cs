@@ -84,6 +84,7 @@ public class PlaceholderTests : IDisposable
 	[InlineData("<#DD3#>", 2, "invalid placeholders")]
 	[InlineData("<#DS1#> <#DS.Signers.2#>", 2, "invalid placeholders")]
 	[InlineData("<#DS.Signers.3#>", 2, "invalid placeholders")]
+	[InlineData("<#DN0#> <#DS1#>", 1, "invalid placeholders")]
 	[InlineData("<#DS.Others.1#>", 1, "don't match any of the allowed values:\n\n<#DS.Others.1#>\n")]
 	[InlineData("<#DI12#>", 1, "don't match any of the allowed values:\n\n<#DI12#>\n")]
 	public void Invalid_or_unknown_markers_are_refused(string text, int signers, string message)
