@@ -3095,7 +3095,7 @@ namespace DocuSignVaultApp
             }
             catch (DocuSign.eSign.Client.ApiException e)
             {
-                var failure = DocuSignAuthorization.ClassifyUserLookupError(e.Message, e.ErrorContent?.ToString());
+                var failure = DocuSignAuthorization.ClassifyUserLookupError(e.Message, (string)e.ErrorContent?.ToString());
                 switch (failure)
                 {
                     case DocuSignAuthorization.UserLookupFailure.NoUserInAccount:

@@ -134,13 +134,13 @@ namespace MFiles.VAF.Core
 		public TConfiguration LoadConfiguration(Vault vault, bool forceReload)
 		{
 			var configuration = JsonConvert.DeserializeObject<TConfiguration>(ConfManager.LoadText(vault)) ?? new TConfiguration();
-			Walk(configuration, (identifier, attribute, editor) => identifier?.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
+			Walk(configuration, (identifier, attribute, editor, name) => identifier?.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
 			return configuration;
 		}
 
 		protected void ReinitializeMetadataStructureCache(Vault vault)
 		{
-			Walk(Configuration, (identifier, attribute, editor) => identifier?.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
+			Walk(Configuration, (identifier, attribute, editor, name) => identifier?.Resolve(vault.Store, attribute?.Kind ?? MFIdentifierKind.PropertyDef), null);
 		}
 
 		protected virtual IEnumerable<ValidationFinding> CustomValidation(Vault vault, TConfiguration configuration) { yield break; }
@@ -154,23 +154,23 @@ namespace MFiles.VAF.Core
 		public bool ValidateConfigurationAttributes(Vault vault, TConfiguration configuration, out ValidationResultForValidation result)
 		{
 			var findings = new ValidationResultForValidation();
-			Walk(configuration, (identifier, attribute, editor) =>
+			Walk(configuration, (identifier, attribute, editor, name) =>
 			{
 				bool required = attribute?.Required == true || editor?.IsRequired == true;
 				if (identifier == null)
 				{
-					if (required && attribute?.AllowEmpty != true) findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, attribute?.Kind.ToString(), "A required setting is empty."));
+					if (required && attribute?.AllowEmpty != true) findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, name, "A required setting is empty."));
 					return;
 				}
 				if (!identifier.IsResolved)
 				{
-					findings.Findings.Add(new ValidationFinding(required ? ValidationFindingType.Error : ValidationFindingType.Warning, identifier.ToString(), $"The {attribute?.Kind ?? MFIdentifierKind.PropertyDef} \"{identifier}\" was not found in the vault."));
+					findings.Findings.Add(new ValidationFinding(required ? ValidationFindingType.Error : ValidationFindingType.Warning, name, $"The {attribute?.Kind ?? MFIdentifierKind.PropertyDef} \"{identifier}\" was not found in the vault."));
 					return;
 				}
 				var types = (attribute as MFPropertyDefAttribute)?.Datatypes;
 				var def = vault.Store.PropertyDefs.FirstOrDefault(d => d.ID == identifier.ID);
 				if (types != null && def != null && !types.Contains(def.DataType))
-					findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, identifier.ToString(), $"The property definition \"{identifier}\" has the data type {def.DataType}, which is not allowed here."));
+					findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, name, $"The property definition \"{identifier}\" has the data type {def.DataType}, which is not allowed here."));
 			}, (value, editor) =>
 			{
 				if (editor?.IsRequired == true && string.IsNullOrWhiteSpace(value)) findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, editor.Label, "A required setting is empty."));
@@ -208,7 +208,7 @@ namespace MFiles.VAF.Core
 		public virtual IEnumerable<CustomDomainCommand> GetCommands(IConfigurationRequestContext context) => Enumerable.Empty<CustomDomainCommand>();
 
 		/// <summary>Visits every identifier and string setting of the configuration tree with its attributes.</summary>
-		private static void Walk(object node, Action<MFIdentifier, MFIdentifierAttribute, JsonConfEditorAttribute> onIdentifier, Action<string, JsonConfEditorAttribute> onText)
+		private static void Walk(object node, Action<MFIdentifier, MFIdentifierAttribute, JsonConfEditorAttribute, string> onIdentifier, Action<string, JsonConfEditorAttribute> onText)
 		{
 			if (node == null) return;
 			if (node is IEnumerable list && !(node is string))
@@ -223,7 +223,7 @@ namespace MFiles.VAF.Core
 				var memberType = member is PropertyInfo p ? p.PropertyType : ((FieldInfo)member).FieldType;
 				object value = member is PropertyInfo pi ? pi.GetValue(node) : ((FieldInfo)member).GetValue(node);
 				var editor = member.GetCustomAttribute<JsonConfEditorAttribute>();
-				if (memberType == typeof(MFIdentifier)) onIdentifier(value as MFIdentifier, member.GetCustomAttribute<MFIdentifierAttribute>(), editor);
+				if (memberType == typeof(MFIdentifier)) onIdentifier(value as MFIdentifier, member.GetCustomAttribute<MFIdentifierAttribute>(), editor, member.Name);
 				else if (memberType == typeof(string)) onText?.Invoke(value as string, editor);
 				else if (!memberType.IsValueType) Walk(value, onIdentifier, onText);
 			}

@@ -15,7 +15,9 @@ namespace DocuSignVaultApp.Tests
 	/// <summary>A licence manager of the tests alone: it reports a valid licence, so the tests reach the jobs behind the check.</summary>
 	class TestLicence : LicenseManagerBase<DocuSignLicense>
 	{
-		public override void Evaluate(Vault vault, bool throwOnError) { LicenseStatus = MFApplicationLicenseStatus.MFApplicationLicenseStatusValid; }
+		readonly MFApplicationLicenseStatus status;
+		public TestLicence(MFApplicationLicenseStatus status = MFApplicationLicenseStatus.MFApplicationLicenseStatusValid) { this.status = status; }
+		public override void Evaluate(Vault vault, bool refresh) { LicenseStatus = status; }
 	}
 
 	class Context : IConfigurationRequestContext { public Vault Vault { get; set; } }
@@ -51,6 +53,8 @@ namespace DocuSignVaultApp.Tests
 			return j.ToString();
 		}
 
+		/// <summary>The configuration with the value at the JSON path replaced.</summary>
+		public static Action<JObject> Edit(string path, string json) => j => j.SelectToken(path).Replace(JToken.Parse(json));
 		public static NamedValues Named(string key, string value) { var n = new NamedValues(); n[key] = value; return n; }
 		public int Prop(string alias) => Store.PropertyDefs.First(d => d.Alias == alias).ID;
 		public PropertyValues Props(int id, int type = 0) => Store.Session("(server)").ObjectPropertyOperations.GetProperties(new ObjVer { Type = type, ID = id });
@@ -58,6 +62,13 @@ namespace DocuSignVaultApp.Tests
 		public string State(int id) => Props(id).SearchForPropertyEx(39, true).TypedValue.DisplayValue;
 
 		/// <summary>A user's check-in of one changed value, undone when the check-in is refused.</summary>
+		public void Set(int id, string alias, object value, string account = "alice")
+		{
+			var property = new PropertyValue { PropertyDef = Prop(alias) };
+			property.TypedValue.SetValue(Store.PropertyDefs.First(d => d.Alias == alias).DataType, value);
+			CheckIn(id, property, account);
+		}
+
 		public void CheckIn(int id, PropertyValue value, string account = "alice")
 		{
 			var user = Store.Session(account);
@@ -262,6 +273,93 @@ namespace DocuSignVaultApp.Tests
 				Host.Named("Config", host.Config("config.json", j => j["QuickSendAndSignPropConf"]["DocuSign_Quick_Send_and_Sign_Enabled"] = false)));
 			host.App.TaskManager.ReceiveBroadcast(VaultApplication.DocuSignConcurrentBackgroundOperationTaskQueueId, VaultApplication.BroadcastTaskUpdateConfiguration);
 			Assert.Equal("[false,true,true]", host.Call("GetButtonConfiguration"));
+		}
+	}
+}
+
+namespace DocuSignVaultApp.Tests
+{
+	/// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+	[Collection("MFTags")]
+	public class JobRuleTests
+	{
+		[Theory]
+		[InlineData("DocuSign_Workflow_Conf[0].signerGroupsList[1].signerGroupAlias", "'PD.Signers'", "signerGroupAlias")]
+		[InlineData("AdvancedPropConf.MF_PD_DocuSign_AccessCode", "null", "MF_PD_DocuSign_AccessCode")]
+		[InlineData("DocuSign_Workflow_Conf[0].signerGroupsList[0].propertyList.signatureType", "5", "DocuSign signature types are faulty.")]
+		public void ConfigurationSave_FindsEachFault(string path, string json, string reference)
+		{
+			using var host = new Host(configure: false);
+			var findings = host.App.SaveConfiguration(host.Config("config.json", Host.Edit(path, json)));
+			Assert.Contains(findings, f => f.Reference == reference);
+		}
+
+		[Theory]
+		[InlineData(MFApplicationLicenseStatus.MFApplicationLicenseStatusTrial, true, true)]
+		[InlineData(MFApplicationLicenseStatus.MFApplicationLicenseStatusStandaloneLicensed, false, true)]
+		[InlineData(MFApplicationLicenseStatus.MFApplicationLicenseStatusGracePeriod, false, false)]
+		public void Licence_StatusDecidesWhetherSendingIsAllowed(MFApplicationLicenseStatus status, bool afterHanding, bool afterRecurringCheck)
+		{
+			using var host = new Host();
+			host.App.License = new TestLicence(status);
+			host.App.SetApplicationLicense("licence text");
+			Assert.Equal(afterHanding, host.App.IsLicenseValid);
+			host.App.IsLicenseValid = true;
+			host.App.CheckDocuSignLicenseStatusChanges();
+			Assert.Equal(afterRecurringCheck, host.App.IsLicenseValid);
+		}
+
+		[Fact]
+		public void Send_OfDynamicPlaceholdersAnchorsEachSignerOfTheGroupAndHidesThem()
+		{
+			using var host = new Host();
+			host.Transition(2, "TR.DocuSign.Send");
+			var signers = host.Envelope(2).Recipients.Signers;
+			Assert.Equal(new[] { "<#DS.Signers.1#>", "<#DS.Signers.2#>" }, signers.Select(s => s.Tabs.SignHereTabs.Single().AnchorString));
+			Assert.Equal(2, host.Store.Session("alice").ObjectFileOperations.GetFiles(new ObjVer { Type = 0, ID = 2 })[1].Version);
+		}
+
+		[Fact]
+		public void Send_IsRefusedForAnObjectThatHasAnEnvelope()
+		{
+			using var host = new Host();
+			host.Set(1, "PD.DocuSign.Envelope", "set by hand");
+			Assert.Contains("envelope property has already been filled", Assert.Throws<InformationalException>(() => host.Transition(1, "TR.DocuSign.Send")).Message);
+			Assert.Equal("Unsigned", host.State(1));
+			Assert.Empty(host.Server.Envelopes);
+		}
+
+		[Fact]
+		public void DuplicateEnvelopeId_AlreadyHeldDoesNotBlockLaterCheckIns()
+		{
+			using var host = new Host();
+			host.Set(1, "PD.DocuSign.Envelope", "shared");
+			host.Store.Find(0, 2).Latest.Properties.Set(new PropertyValue { PropertyDef = host.Prop("PD.DocuSign.Envelope"), TypedValue = host.Props(1).SearchForPropertyEx(host.Prop("PD.DocuSign.Envelope"), true).TypedValue });
+			host.Set(2, "PD.DocuSign.Message", "still editable");
+			Assert.Equal("still editable", host.Text(2, "PD.DocuSign.Message"));
+		}
+
+		[Fact]
+		public void QuickSend_WithANonAdminIntegrationUserSendsWithTheIntegrationAccount()
+		{
+			using var host = new Host(edit: Host.Edit("DocuSign_UserId", "'" + new DocuSignStandIn().Account.Users.Single(u => u.Email == "bob@example.com").UserId + "'"));
+			host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "alice");
+			Assert.Equal("created", host.Envelope(3).Status);
+			Assert.Null(host.Text(3, "PD.DocuSign.Sender"));
+		}
+
+		[Theory]
+		[InlineData("AdvancedConf.DocuSign_Fetch_Signed_Documents", "false")]
+		[InlineData("AdvancedConf", "{ 'DocuSign_Use_Demo_Environment': true, 'DocuSign_Use_DocuSign_Query_Limiting': true, 'DocuSign_Query_Limit': 5000 }")]
+		public void RecurringFetch_IsHeldBackByTheSwitchAndTheQueryLimit(string path, string json)
+		{
+			using var host = new Host(edit: j => { var url = j["AdvancedConf"]["Azure_Function_Url"]; Host.Edit(path, json)(j); j["AdvancedConf"]["Azure_Function_Url"] = url; });
+			host.Transition(1, "TR.DocuSign.Send");
+			host.Sign(1, "signer1@example.com");
+			host.Sign(1, "signer2@example.com");
+			host.RunTasks();
+			Assert.Equal("sent", host.Text(1, "PD.DocuSign.Status"));
+			Assert.Equal("completed", host.Envelope(1).Status);
 		}
 	}
 }
