@@ -24,6 +24,7 @@ namespace MFilesAPI
 	public enum MFTaskState { MFTaskStateWaiting = 1, MFTaskStateInProgress = 2, MFTaskStateCompleted = 3, MFTaskStateCanceled = 5 }
 	public enum MFTaskQueueProcessingBehavior { MFTaskQueueProcessingBehaviorSequential = 1, MFTaskQueueProcessingBehaviorConcurrent = 2, MFProcessingBehaviorSequential = 1, MFProcessingBehaviorConcurrent = 2 }
 	public enum MFEventHandlerType { MFEventHandlerBeforeCheckInChanges = 1, MFEventHandlerBeforeCheckInChangesFinalize = 2 }
+	public enum MFLicenseType { MFLicenseTypeNone = 0, MFLicenseTypeNamedUserLicense = 1, MFLicenseTypeConcurrentUserLicense = 2, MFLicenseTypeReadOnlyLicense = 3 }
 	public enum MFAutomaticValueType { MFAutomaticValueTypeNone = 0, MFAutomaticValueTypeCalculatedWithPlaceholders = 1 }
 
 	/// <summary>One 1-based, ordered collection; Add with index -1 appends.</summary>
@@ -344,12 +345,13 @@ namespace MFilesAPI
 		public string AccountName { get; set; }
 		public string EmailAddress { get; set; }
 		public string FullName { get; set; }
+		public MFLicenseType LicenseType { get; set; } = MFLicenseType.MFLicenseTypeNamedUserLicense;
 	}
 
 	public class SessionInfo
 	{
 		public string AccountName { get; set; }
-		public bool LicenseAllowsModifications { get; set; } = true;
+		public bool LicenseAllowsModifications { get; set; }
 	}
 
 	public class MFilesVersion : IComparable<MFilesVersion>

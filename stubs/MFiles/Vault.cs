@@ -127,7 +127,8 @@ namespace MFilesAPI
 		public Vault(VaultStore store, string accountName)
 		{
 			Store = store;
-			SessionInfo = new SessionInfo { AccountName = accountName };
+			var license = store.LoginAccounts.FirstOrDefault(a => string.Equals(a.AccountName, accountName, StringComparison.OrdinalIgnoreCase))?.LicenseType ?? MFLicenseType.MFLicenseTypeNamedUserLicense;
+			SessionInfo = new SessionInfo { AccountName = accountName, LicenseAllowsModifications = license == MFLicenseType.MFLicenseTypeNamedUserLicense || license == MFLicenseType.MFLicenseTypeConcurrentUserLicense };
 			ObjectOperations = new ObjectOperations(this);
 			ObjectPropertyOperations = new ObjectPropertyOperations(this);
 			ObjectFileOperations = new ObjectFileOperations(this);

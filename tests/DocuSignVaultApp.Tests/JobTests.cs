@@ -214,9 +214,10 @@ namespace DocuSignVaultApp.Tests
 		}
 
 		[Fact]
-		public void QuickSend_RefusesUserWithoutDocuSignAccountWhenIntegrationSendingIsOff()
+		public void QuickSend_RefusesReadOnlyUserAndUserWithoutDocuSignAccountWhenIntegrationSendingIsOff()
 		{
 			using var host = new Host(edit: j => j["QuickSendAndSignPropConf"]["DocuSign_Default_Integration_Account_Sending_Enabled"] = false);
+			Assert.Contains("edit permission is needed", Assert.Throws<InformationalException>(() => host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "rita")).Message);
 			host.Store.LoginAccounts.Add(new LoginAccount { AccountName = "dave", EmailAddress = "dave@example.com" });
 			var error = Assert.Throws<InformationalException>(() => host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "dave"));
 			Assert.Contains("you have no DocuSign account", error.Message);
