@@ -52,9 +52,9 @@ namespace DocuSignVaultApp
         /// <summary>
         /// Scratch folder built from the process working directory when the object is constructed
         /// and created by the constructor. It is handed to MFDocuSignDocumentsOutgoing as its
-        /// working folder, and the path always ends in a backslash.
+        /// working folder, and the path always ends in a directory separator.
         /// </summary>
-        public string DirectoryPath = System.IO.Directory.GetCurrentDirectory() + "\\temp\\";
+        public string DirectoryPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "temp") + System.IO.Path.DirectorySeparatorChar;
         #region local variables
 
         /// <summary>
