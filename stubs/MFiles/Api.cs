@@ -45,7 +45,6 @@ namespace MFilesAPI
 		public int Item { get; set; }
 		public int Version { get; set; } = -1;
 		public string DisplayValue { get; set; }
-		public bool Deleted { get; set; }
 		public Lookup Clone() => (Lookup)MemberwiseClone();
 	}
 
@@ -166,7 +165,6 @@ namespace MFilesAPI
 	{
 		public int Type { get; set; }
 		public int ID { get; set; }
-		public void SetIDs(int type, int id) { Type = type; ID = id; }
 	}
 
 	public class ObjVer
@@ -175,7 +173,6 @@ namespace MFilesAPI
 		public int ID { get; set; }
 		public int Version { get; set; } = -1;
 		public ObjID ObjID => new ObjID { Type = Type, ID = ID };
-		public void SetIDs(int type, int id, int version) { Type = type; ID = id; Version = version; }
 		public override string ToString() => $"({Type}-{ID}-{Version})";
 	}
 
@@ -206,11 +203,8 @@ namespace MFilesAPI
 	{
 		public ObjVer ObjVer { get; set; }
 		public ObjectFiles Files { get; set; } = new ObjectFiles();
-		public int FilesCount => Files.Count;
 		public bool ObjectCheckedOut { get; set; }
 		public string CheckedOutToUserName { get; set; } = "";
-		public string Title { get; set; }
-		public int Class { get; set; }
 	}
 
 	public class ObjectVersions : IndexedList<ObjectVersion>
@@ -359,9 +353,8 @@ namespace MFilesAPI
 		public int Major { get; set; }
 		public int Minor { get; set; }
 		public int Build { get; set; }
-		public int Patch { get; set; }
 		public int CompareTo(MFilesVersion other) =>
-			(Major, Minor, Build, Patch).CompareTo((other.Major, other.Minor, other.Build, other.Patch));
+			(Major, Minor, Build).CompareTo((other.Major, other.Minor, other.Build));
 	}
 	public class MFilesVersionClass : MFilesVersion { }
 }

@@ -78,7 +78,6 @@ namespace MFiles.VAF.AppTasks
 		private int nextId = 1;
 		public Dictionary<(string QueueId, string TaskType), Action<object>> Processors { get; } = new Dictionary<(string, string), Action<object>>();
 		public Dictionary<(string QueueId, string TaskType), Action<object>> BroadcastProcessors { get; } = new Dictionary<(string, string), Action<object>>();
-		public List<string> Queues { get; } = new List<string>();
 		/// <summary>Broadcasts this server sent to the other servers.</summary>
 		public List<(string QueueId, string TaskType)> SentBroadcasts { get; } = new List<(string, string)>();
 

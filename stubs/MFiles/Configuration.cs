@@ -21,7 +21,6 @@ namespace MFiles.VAF.Configuration
 		public object DefaultValue { get; set; }
 		public string TypeEditor { get; set; }
 		public string Options { get; set; }
-		public bool Hidden { get; set; }
 	}
 
 	public class TextEditorAttribute : Attribute
@@ -132,10 +131,9 @@ namespace MFiles.VAF.Configuration
 	public class LicenseDecoder
 	{
 		public enum EncMode { DecodeAndPublicKey }
-		public EncMode Mode { get; }
 		public string MainKey { get; set; }
 		public string AltKey { get; set; }
-		public LicenseDecoder(EncMode mode) { Mode = mode; }
+		public LicenseDecoder(EncMode mode) { }
 		public string Decode(string licenseText) => throw new FormatException("The licence could not be decoded.");
 	}
 
@@ -214,7 +212,6 @@ namespace MFiles.VAF.Configuration.AdminConfigurations
 	public class CustomDomainCommand
 	{
 		public string ID { get; set; }
-		public string DisplayName { get; set; }
 		public Action<IConfigurationRequestContext, ClientOperations> Execute { get; set; }
 	}
 }

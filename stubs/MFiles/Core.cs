@@ -29,10 +29,7 @@ namespace MFiles.VAF
 	}
 
 	/// <summary>The server this application instance runs on.</summary>
-	public class VaultServerAttachment
-	{
-		public string ServerID { get; set; }
-	}
+	public class VaultServerAttachment { }
 
 	public abstract class VaultApplicationBase
 	{
@@ -80,12 +77,10 @@ namespace MFiles.VAF
 
 		protected virtual void StartApplication() { }
 
-		/// <summary>Creates the task manager with the [TaskQueue] queues and the task and broadcast processors.</summary>
+		/// <summary>Creates the task manager with the task and broadcast processors.</summary>
 		protected virtual void InitializeTaskManager()
 		{
 			TaskManager = new TaskManager();
-			foreach (var field in GetType().GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => f.GetCustomAttribute<TaskQueueAttribute>() != null))
-				TaskManager.Queues.Add((string)field.GetValue(null));
 			foreach (var method in GetType().GetMethods(AllMethods))
 			{
 				var processor = method.GetCustomAttribute<TaskProcessorAttribute>();

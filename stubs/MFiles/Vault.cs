@@ -186,7 +186,7 @@ namespace MFilesAPI
 				ObjVer = objVer,
 				Properties = properties,
 				Vault = this,
-				VersionData = new ObjectVersion { ObjVer = objVer, Files = files, ObjectCheckedOut = data.ObjectCheckedOut, CheckedOutToUserName = data.CheckedOutToUserName, Title = properties.SearchForPropertyEx(0, true)?.TypedValue.DisplayValue, Class = properties.SearchForPropertyEx(100, true)?.TypedValue.GetLookupID() ?? -1 }
+				VersionData = new ObjectVersion { ObjVer = objVer, Files = files, ObjectCheckedOut = data.ObjectCheckedOut, CheckedOutToUserName = data.CheckedOutToUserName }
 			};
 		}
 	}
