@@ -411,12 +411,12 @@ namespace DocuSignVaultApp
                                 if (VaultApp.allNewSignersSignedObjectsInfo[objectVersionAndProperties.ObjVer.ID].ContainsKey(groupID))
                                 {
                                     VaultApp.allNewSignersSignedObjectsInfo[objectVersionAndProperties.ObjVer.ID][groupID]
-                                        .Add(new VaultApplication.SignedObjectInfo { ObjId = objID, Email = signer.Email, Timestamp = timestamp, Status = signer.Status, Reason = reason });
+                                        .Add(new VaultApplication.SignedObjectInfo { ObjId = objID, Name = signer.Name, Email = signer.Email, Timestamp = timestamp, Status = signer.Status, Reason = reason });
                                 }
                                 else
                                 {
                                     VaultApp.allNewSignersSignedObjectsInfo[objectVersionAndProperties.ObjVer.ID].Add(groupID,
-                                        new List<VaultApplication.SignedObjectInfo> { new VaultApplication.SignedObjectInfo { ObjId = objID, Email = signer.Email, Timestamp = timestamp, Status = signer.Status, Reason = reason } });
+                                        new List<VaultApplication.SignedObjectInfo> { new VaultApplication.SignedObjectInfo { ObjId = objID, Name = signer.Name, Email = signer.Email, Timestamp = timestamp, Status = signer.Status, Reason = reason } });
                                 }
                             }
                             else if (objID == -1)

@@ -246,7 +246,8 @@ namespace DocuSignVaultApp.Tests
 			host.RunTasks(30);
 			Assert.Equal("completed", host.Text(1, "PD.DocuSign.Status"));
 			Assert.Equal("Signed", host.State(1));
-			Assert.Contains("signer2@example.com", host.Text(1, "PD.DocuSign.SigningTimes"));
+			Assert.StartsWith("Signer One (signer1@example.com)", host.Text(1, "PD.DocuSign.SigningTimes"));
+			Assert.Contains("\nSigner Two (signer2@example.com)", host.Text(1, "PD.DocuSign.SigningTimes"));
 			var files = host.Store.Session("(server)").ObjectFileOperations.GetFiles(new ObjVer { Type = 0, ID = 1 });
 			Assert.Contains(files, f => f.Title == "Summary");
 		}
