@@ -11,16 +11,16 @@ namespace DocuSignVaultApp
 	{
 		public static T CallAzureFunction<T>(in VaultApplication vaultApp, in string functionName, in List<KeyValuePair<string, string>> parameters) where T : new()
         {
-			HttpClient httpClient = new HttpClient();
+			using HttpClient httpClient = new HttpClient();
 			Uri uri = new Uri(vaultApp.CurrentConfiguration().AdvancedConf.Azure_Function_Url + functionName);
 			parameters.Add(new KeyValuePair<string, string>("vaultName", vaultApp.PermanentVault.Name));
 			parameters.Add(new KeyValuePair<string, string>("vaultGuid", vaultApp.PermanentVault.GetGUID()));
 
-			var request = new HttpRequestMessage(HttpMethod.Post, uri)
+			using var request = new HttpRequestMessage(HttpMethod.Post, uri)
 			{
 				Content = new FormUrlEncodedContent(parameters)
 			};
-			var response = httpClient.SendAsync(request).Result;
+			using var response = httpClient.SendAsync(request).Result;
 			var responseBody = response.Content.ReadAsStringAsync().Result;
 			if (response.IsSuccessStatusCode)
 				return JsonConvert.DeserializeObject<T>(responseBody);

@@ -36,15 +36,15 @@ namespace DocuSignVaultApp
         /// </summary>
         public static T CallAzureFunction<T>(in VaultApplication vaultApp, in string functionName, in List<KeyValuePair<string, string>> parameters) where T : new()
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var apiUrl = new Uri(vaultApp.CurrentConfiguration().AdvancedConf.Azure_Function_Url + functionName);
             parameters.Add(new KeyValuePair<string, string>("vaultName", vaultApp.PermanentVault.Name));
             parameters.Add(new KeyValuePair<string, string>("vaultGuid", vaultApp.PermanentVault.GetGUID()));
-            var request = new HttpRequestMessage(HttpMethod.Post, apiUrl)
+            using var request = new HttpRequestMessage(HttpMethod.Post, apiUrl)
             {
                 Content = new FormUrlEncodedContent(parameters)
             };
-            var response = httpClient.SendAsync(request).Result;
+            using var response = httpClient.SendAsync(request).Result;
             var responseString = response.Content.ReadAsStringAsync().Result;
             // A failure with an empty body throws HttpException with the status code. A failure
             // with a body throws InformationalException, and the reply text becomes the message.

@@ -51,7 +51,7 @@ namespace DocuSignVaultApp
             hardCodedPlaceholderAbsorber.TextSearchOptions.IgnoreResourceFontErrors = true;
 
             // Open document
-            Document pdfDocument = new Document(filePath);
+            using Document pdfDocument = new Document(filePath);
             for (int i = 1; i <= pdfDocument.Pages.Count; i++)
             {
                 if (!stop)
@@ -235,7 +235,7 @@ namespace DocuSignVaultApp
             }
 
             if (nonMatchingPlaceholders.Count > 0)
-                throw new InformationalException(string.Format("The following placeholders were found, which don't match any of the allowed values:\n\n" + string.Join("\n", nonMatchingPlaceholders) + "\n\nFor more assistance, contact your M-Files administrator.", DocumentName));
+                throw new InformationalException(string.Format("The following placeholders were found, which don't match any of the allowed values:\n\n{1}\n\nFor more assistance, contact your M-Files administrator.", DocumentName, string.Join("\n", nonMatchingPlaceholders)));
         }
 
         public bool Hide()
@@ -248,7 +248,7 @@ namespace DocuSignVaultApp
                 placeholderAbsorber.TextSearchOptions = new TextSearchOptions(true);
                 placeholderAbsorber.TextSearchOptions.IgnoreResourceFontErrors = true;
 
-                Document pdfDocument = new Document(FilePath);
+                using Document pdfDocument = new Document(FilePath);
 
                 pdfDocument.Pages.Accept(placeholderAbsorber);
 

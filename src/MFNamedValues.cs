@@ -55,6 +55,7 @@ namespace DocuSignVaultApp
         {
             try
             {
+                NValues = NValues ?? vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
                 NValues[Key] = JsonConvert.SerializeObject(t, Formatting.Indented);
                 vault.NamedValueStorageOperations.SetNamedValues(Type, NameSpace, NValues);
             }

@@ -22,8 +22,15 @@ namespace DocuSignVaultApp
 			{
 				MFilesAPI.MFilesServerApplication serverApp = new MFilesAPI.MFilesServerApplicationClass();
 				serverApp.ConnectAdministrativeEx(null, MFilesAPI.MFAuthType.MFAuthTypeLoggedOnWindowsUser, Type.Missing, Type.Missing, Type.Missing, Type.Missing, "ncacn_ip_tcp", "localhost", "2266", false, "");
-				var email = serverApp.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.EmailAddress;
-				serverApp.Disconnect();
+				string email;
+				try
+				{
+					email = serverApp.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.EmailAddress;
+				}
+				finally
+				{
+					serverApp.Disconnect();
+				}
 				return email;
 			}
 		}
@@ -40,8 +47,15 @@ namespace DocuSignVaultApp
 			{
 				MFilesAPI.MFilesServerApplication serverApp = new MFilesAPI.MFilesServerApplicationClass();
 				serverApp.ConnectAdministrativeEx(null, MFilesAPI.MFAuthType.MFAuthTypeLoggedOnWindowsUser, Type.Missing, Type.Missing, Type.Missing, Type.Missing, "ncacn_ip_tcp", "localhost", "2266", false, "");
-				var fullName = serverApp.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.FullName;
-				serverApp.Disconnect();
+				string fullName;
+				try
+				{
+					fullName = serverApp.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.FullName;
+				}
+				finally
+				{
+					serverApp.Disconnect();
+				}
 				return fullName;
 			}
 		}

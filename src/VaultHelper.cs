@@ -34,8 +34,14 @@ namespace DocuSignVaultApp
 				// access to the server, and the connection is closed right after the single
 				// lookup.
 				serverApplication.ConnectAdministrativeEx(null, MFAuthType.MFAuthTypeLoggedOnWindowsUser, Type.Missing, Type.Missing, Type.Missing, Type.Missing, "ncacn_ip_tcp", "localhost", "2266", false, "");
-				userEmail = serverApplication.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.EmailAddress;
-				serverApplication.Disconnect();
+				try
+				{
+					userEmail = serverApplication.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.EmailAddress;
+				}
+				finally
+				{
+					serverApplication.Disconnect();
+				}
 			}
 			return userEmail;
 		}
@@ -57,8 +63,14 @@ namespace DocuSignVaultApp
 				// Instead we open an administrative connection to the server to get the full name of the user.
 				var serverApplication = new MFilesServerApplicationClass();
 				serverApplication.ConnectAdministrativeEx(null, MFAuthType.MFAuthTypeLoggedOnWindowsUser, Type.Missing, Type.Missing, Type.Missing, Type.Missing, "ncacn_ip_tcp", "localhost", "2266", false, "");
-				fullName = serverApplication.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.FullName;
-				serverApplication.Disconnect();
+				try
+				{
+					fullName = serverApplication.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName)?.FullName;
+				}
+				finally
+				{
+					serverApplication.Disconnect();
+				}
 			}
 			return fullName;
 		}

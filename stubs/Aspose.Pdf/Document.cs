@@ -1,5 +1,6 @@
-// Stand-in for the PDF library (namespace Aspose.Pdf): document, pages, colour, licence and Save.
+// Stand-in for the PDF library (namespace Aspose.Pdf): document, pages, colour, licence, Save and Dispose.
 // Reading and writing are handed to PdfPig; a fragment made transparent is covered when saving.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,7 @@ using UglyToad.PdfPig.Writer;
 
 namespace Aspose.Pdf
 {
-	public class Document
+	public class Document : IDisposable
 	{
 		internal readonly PdfDocument Pdf;
 		internal readonly List<TextFragment> Found = new List<TextFragment>();
@@ -46,6 +47,8 @@ namespace Aspose.Pdf
 				File.WriteAllBytes(outputFileName, builder.Build());
 			}
 		}
+
+		public void Dispose() => this.Pdf.Dispose();
 	}
 
 	public class PageCollection
