@@ -298,8 +298,8 @@ namespace DocuSignVaultApp
                             {
                                 if (signingProcessFollowIds.ContainsKey(wc.MF_WF_DocuSign.ID))
                                 {
-                                    if (!signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.pendingSignersAlias.ID) ||
-                                        !signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.signedSignersAlias.ID) ||
+                                    if (!signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.pendingSignersAlias.ID) &&
+                                        !signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.signedSignersAlias.ID) &&
                                         !signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.declinedSignersAlias.ID))
                                     {
                                         signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Add(sg.pendingSignersAlias.ID);
@@ -308,7 +308,7 @@ namespace DocuSignVaultApp
                                     }
                                     else
                                     {
-                                        yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", string.Format("Sorry, but you can't configure the properties \"{0}, {1}, {2}\" because one of them already exists for some other signer group.", sg.pendingSignersAlias.Alias, sg.pendingSignersAlias.Alias, sg.declinedSignersAlias.Alias));
+                                        yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", string.Format("Sorry, but you can't configure the properties \"{0}, {1}, {2}\" because one of them already exists for some other signer group.", sg.pendingSignersAlias.Alias, sg.signedSignersAlias.Alias, sg.declinedSignersAlias.Alias));
                                     }
                                 }
                                 else
@@ -872,7 +872,7 @@ namespace DocuSignVaultApp
                 throw new InformationalException("The object does not contain any PDF documents to be sent for signing.");
             }
 
-            MFDocuSignDocumentsOutgoing mfDocuments = new MFDocuSignDocumentsOutgoing(this.PermanentVault, mfDocs, DirectoryPath, Configuration);
+            using MFDocuSignDocumentsOutgoing mfDocuments = new MFDocuSignDocumentsOutgoing(this.PermanentVault, mfDocs, DirectoryPath, Configuration);
 
             List<DocuSign.eSign.Model.Document> docList = mfDocuments.ToDocuSignDocuments();
             return this.MFDocuSign.CreateEnvelope(docList, accountId, GetDocuSignMessage(objVersionAndProperties.Properties), GetDocuSignBodyMessage(objVersionAndProperties.Properties),
@@ -1020,6 +1020,7 @@ namespace DocuSignVaultApp
                         userImpersonationAddon = " on behalf of " + userNameEmailDisplayed;
                     }
                     SysUtils.ReportErrorMessageToEventLog("The document can't be sent for signing with the integration user account" + userImpersonationAddon + ". If the issue continues, contact your M - Files administrator.\n", e);
+                    throw;
                 }
             }
             finally
@@ -1396,7 +1397,7 @@ namespace DocuSignVaultApp
                             CheckIDVerificationRequirement(objVersionAndProperties.Properties), GetCCAddresses(objVersionAndProperties.Properties), GetCCRestrictedVisibility(objVersionAndProperties.Properties));
 
                         UpdatePropertiesAfterSend(env.Vault, objVersionAndProperties, envelopeSummary, newAccessCode, allSentSignerObjectsLookupsDict, trackSigningProcessPropertiesDict[workflowID]);
-                        if (Monitor.TryEnter(LockNvsChanges))
+                        if (Monitor.TryEnter(LockNvsChanges, Timeout.Infinite))
                         {
                             try
                             {
@@ -2210,6 +2211,7 @@ namespace DocuSignVaultApp
             catch (Exception e)
             {
                 SysUtils.ReportErrorToEventLog(string.Format("The envelope \"{0}\" couldn't be checked-in properly to M-Files after it was sent for signing in vault {1} {2}", envelopeSummary.EnvelopeId, vault.Name, vault.GetGUID()), e);
+                throw;
             }
         }
 
@@ -2329,14 +2331,14 @@ namespace DocuSignVaultApp
                 
                 if (isMainConfiguration)
                 {
-                    if (allSignerGroupPropertyIDs[workflowId].Count > 0)
+                    if (allSignerGroupPropertyIDs.ContainsKey(workflowId) && allSignerGroupPropertyIDs[workflowId].Count > 0)
                         SysUtils.ReportInfoToEventLog("Found signers properties for main workflow  with IDs: " + string.Join(", ", allSignerGroupPropertyIDs[workflowId].ToArray()) + ".");
                     else
                         SysUtils.ReportToEventLog("Signers properties for main workflow not found.", System.Diagnostics.EventLogEntryType.Warning);
 
                     isMainConfiguration = false;                    
                 }
-                else if (allSignerGroupPropertyIDs[workflowId].Count > 0)
+                else if (allSignerGroupPropertyIDs.ContainsKey(workflowId) && allSignerGroupPropertyIDs[workflowId].Count > 0)
                 {
                     SysUtils.ReportInfoToEventLog("Found signers properties for additional workflow " + workflowId.ToString() + " with IDs: " + string.Join(", ", allSignerGroupPropertyIDs[workflowId].ToArray()) + ".");
                 }

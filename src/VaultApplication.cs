@@ -401,9 +401,8 @@ namespace DocuSignVaultApp
                     }
 
                     // When all three tracking properties are configured, the first group of a
-                    // workflow starts that workflow's list. Later groups are rejected only when
-                    // all three of their IDs are already in the list; otherwise their IDs are
-                    // appended.
+                    // workflow starts that workflow's list. Later groups are rejected when any
+                    // of their IDs is already in the list; otherwise their IDs are appended.
                     if (groups.pendingSignersAlias != null && groups.signedSignersAlias != null && groups.declinedSignersAlias != null)
                     {
                         if (!signingProcessFollowIds.ContainsKey(workFlowConf.MF_WF_DocuSign.ID))
@@ -415,8 +414,8 @@ namespace DocuSignVaultApp
                             signingProcessFollowIds.Add(workFlowConf.MF_WF_DocuSign.ID, followList);
                         }
                         else if (signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.pendingSignersAlias.ID)
-                            && signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.signedSignersAlias.ID)
-                            && signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.declinedSignersAlias.ID))
+                            || signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.signedSignersAlias.ID)
+                            || signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.declinedSignersAlias.ID))
                         {
                             yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but you can't configure the properties \"{0}, {1}, {2}\" because one of them already exists for some other signer group.", groups.pendingSignersAlias.Alias, groups.signedSignersAlias.Alias, groups.declinedSignersAlias.Alias));
                         }
@@ -1130,7 +1129,7 @@ namespace DocuSignVaultApp
                 throw new InformationalException("The object does not contain any PDF documents to be sent for signing.");
             }
             // Documents are built on the permanent vault session, not the calling user's.
-            MFDocuSignDocumentsOutgoing mfDocumentsOutgoing = new MFDocuSignDocumentsOutgoing(PermanentVault, files, DirectoryPath, Configuration);
+            using MFDocuSignDocumentsOutgoing mfDocumentsOutgoing = new MFDocuSignDocumentsOutgoing(PermanentVault, files, DirectoryPath, Configuration);
             List<DocuSign.eSign.Model.Document> documents = mfDocumentsOutgoing.ToDocuSignDocuments();
             return MFDocuSign.CreateEnvelope(documents, accountId, GetDocuSignMessage(objVersionAndProperties.Properties), GetDocuSignBodyMessage(objVersionAndProperties.Properties), senderTokens, ref envelopeId, ref statusChanged);
         }
@@ -1140,7 +1139,7 @@ namespace DocuSignVaultApp
         /// DocuSign connection, reads the object, and rejects objects already in a DocuSign
         /// workflow or already holding an envelope ID. It then chooses between the user's own
         /// DocuSign account and the integration account. Returns the envelope result, a consent
-        /// URL, or an empty string when reading or sending failed.
+        /// URL, or an empty string when reading failed; a failed send is logged and thrown.
         /// </summary>
         [VaultExtensionMethod("OpenSenderView", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
         string OpenSenderView(EventHandlerEnvironment env)
@@ -1313,13 +1312,14 @@ namespace DocuSignVaultApp
                 }
                 else
                 {
-                    // Other failures are only logged, and the result stays empty.
+                    // Other failures are logged and thrown, so the user is told that sending failed.
                     string whom = "";
                     if (quickSendCanSend)
                     {
                         whom = whom + " on behalf of " + email;
                     }
                     SysUtils.ReportErrorMessageToEventLog("The document can't be sent for signing with the integration user account" + whom + ". If the issue continues, contact your M - Files administrator.\n", e);
+                    throw;
                 }
             }
             return result;
@@ -1840,7 +1840,7 @@ namespace DocuSignVaultApp
                         // Widens the stored range to include this object. The first send sets both
                         // ends to its ID; later sends move whichever end the ID lies outside.
                         // Example: a range of 100 to 900 and a new object 950 give 100 to 950.
-                        if (Monitor.TryEnter(LockNvsChanges))
+                        if (Monitor.TryEnter(LockNvsChanges, Timeout.Infinite))
                         {
                             try
                             {
@@ -2746,8 +2746,8 @@ namespace DocuSignVaultApp
         /// Writes the result of a workflow send to the version being checked in: envelope ID,
         /// status time as UTC, status, and the access code and password when used. For each tracked
         /// group that sent signers, it writes the deduplicated Waiting list and an empty Signed
-        /// list. Errors are logged, not thrown, so the check-in continues even when the envelope
-        /// data could not be stored.
+        /// list. Errors are logged and thrown, so the check-in fails when the envelope data could
+        /// not be stored.
         /// </summary>
         private void UpdatePropertiesAfterSend(Vault vault, ObjectVersionAndProperties objVersionAndProperties, EnvelopeSummary envelopeSummary, int? accessCode, string signatureTypePassword, Dictionary<int, Lookups> allSentSignerObjectsLookupsDict, Dictionary<int, TrackingInfo> trackSigningProperties)
         {
@@ -2816,6 +2816,7 @@ namespace DocuSignVaultApp
             catch (Exception e)
             {
                 SysUtils.ReportErrorToEventLog(String.Format("The envelope \"{0}\" couldn't be checked-in properly to M-Files after it was sent for signing in vault {1} {2}", envelopeSummary.EnvelopeId, vault.Name, vault.GetGUID()), e);
+                throw;
             }
         }
         /// <summary>
@@ -2946,7 +2947,7 @@ namespace DocuSignVaultApp
 
                 if (isMain)
                 {
-                    if (allSignerGroupPropertyIDs[workflowID].Count > 0)
+                    if (allSignerGroupPropertyIDs.ContainsKey(workflowID) && allSignerGroupPropertyIDs[workflowID].Count > 0)
                     {
                         SysUtils.ReportInfoToEventLog("Found signers properties for main workflow  with IDs: " + string.Join(", ", allSignerGroupPropertyIDs[workflowID].ToArray()) + ".");
                     }
@@ -2958,7 +2959,7 @@ namespace DocuSignVaultApp
                 }
                 else
                 {
-                    if (allSignerGroupPropertyIDs[workflowID].Count > 0)
+                    if (allSignerGroupPropertyIDs.ContainsKey(workflowID) && allSignerGroupPropertyIDs[workflowID].Count > 0)
                     {
                         SysUtils.ReportInfoToEventLog("Found signers properties for additional workflow " + workflowID + " with IDs: " + string.Join(", ", allSignerGroupPropertyIDs[workflowID].ToArray()) + ".");
                     }
@@ -3302,7 +3303,7 @@ namespace DocuSignVaultApp
         /// </summary>
         private bool CheckDuplicateOfEnvelopeId(EventHandlerEnvironment env)
         {
-            int nameOfDocuSignEnvelopeId = Configuration.MF_PD_DocuSign_Envelope.ID;
+            int nameOfDocuSignEnvelopeId = Configuration.MF_PD_DocuSign_Envelope?.ID ?? -1;
             PropertyValue docuSignEnvelopeIdProperty = null;
             var gotProperty = env.ObjVerEx.Properties.TryGetProperty(nameOfDocuSignEnvelopeId, out docuSignEnvelopeIdProperty);
             // A missing property or a null value is treated as empty, which ends the check.
@@ -3313,7 +3314,7 @@ namespace DocuSignVaultApp
             }
 
             PropertyValue oldDocuSignEnvelopeIdProperty = null;
-            var gotOldProperty = env.ObjVerEx.PreviousVersion.Properties.TryGetProperty(nameOfDocuSignEnvelopeId, out oldDocuSignEnvelopeIdProperty);
+            var gotOldProperty = env.ObjVerEx.PreviousVersion?.Properties.TryGetProperty(nameOfDocuSignEnvelopeId, out oldDocuSignEnvelopeIdProperty) == true;
             string oldDocuSignEnvelopeId = (gotOldProperty ? oldDocuSignEnvelopeIdProperty.TypedValue.Value != null ? oldDocuSignEnvelopeIdProperty.TypedValue.Value.ToString() : "" : "");
             if (docuSignEnvelopeId == oldDocuSignEnvelopeId)
             {

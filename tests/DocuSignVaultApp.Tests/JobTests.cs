@@ -332,6 +332,23 @@ namespace DocuSignVaultApp.Tests
 		}
 
 		[Fact]
+		public void Send_OfAWorkflowWithoutSignerGroupsIsRefusedWithAMessage()
+		{
+			using var host = new Host(configure: false);
+			host.App.SaveConfiguration(host.Config("config.json", Host.Edit("DocuSign_Workflow_Conf[0].signerGroupsList", "[]")));
+			Assert.Contains("Signer Group properties", Assert.Throws<InformationalException>(() => host.Transition(1, "TR.DocuSign.Send")).Message);
+			Assert.Empty(host.Server.Envelopes);
+		}
+
+		[Fact]
+		public void DuplicateEnvelopeId_CheckDoesNotBlockCheckInsBeforeTheApplicationIsConfigured()
+		{
+			using var host = new Host(configure: false);
+			host.Set(2, "PD.DocuSign.Message", "edited");
+			Assert.Equal("edited", host.Text(2, "PD.DocuSign.Message"));
+		}
+
+		[Fact]
 		public void DuplicateEnvelopeId_AlreadyHeldDoesNotBlockLaterCheckIns()
 		{
 			using var host = new Host();
@@ -348,6 +365,16 @@ namespace DocuSignVaultApp.Tests
 			host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "alice");
 			Assert.Equal("created", host.Envelope(3).Status);
 			Assert.Null(host.Text(3, "PD.DocuSign.Sender"));
+		}
+
+		[Fact]
+		public void QuickSend_OfADamagedPdfFailsInsteadOfAnsweringEmpty()
+		{
+			using var host = new Host();
+			var file = host.Store.Session("(server)").ObjectFileOperations.GetFiles(new ObjVer { Type = 0, ID = 3 })[1];
+			host.Store.FileContents[(file.ID, file.Version)] = new byte[] { 1, 2, 3 };
+			Assert.ThrowsAny<Exception>(() => host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "bob"));
+			Assert.Empty(host.Server.Envelopes);
 		}
 
 		[Theory]
