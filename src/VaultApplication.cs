@@ -600,6 +600,7 @@ namespace DocuSignVaultApp
                 if (oldConfiguration.DocuSign_Workflow_Conf != Configuration.DocuSign_Workflow_Conf)
                 {
                     GetAllWorkflowConfigurations();
+                    objectRange = objectRange ?? new MFObjectIDRange(PermanentVault);
                 }
                 SuccessfullyStarted = true;
             }
@@ -1430,11 +1431,11 @@ namespace DocuSignVaultApp
                             }
 
                             // Envelopes DocuSign reported as missing get the status removed with
-                            // the local current time, through UpdateState, which only writes
+                            // the current UTC time, through UpdateState, which only writes
                             // objects outside configured workflows.
                             foreach (var envelopeId in missingEnvelopesOnServer)
                             {
-                                UpdateState(PermanentVault, envObjDict[envelopeId], "", "removed", DateTime.Now.ToString(), "");
+                                UpdateState(PermanentVault, envObjDict[envelopeId], "", "removed", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture), "");
                             }
 
                             Helper.ReportInfoToEventLog(string.Format("DocuSign API query statuses are \"query limit\": {0},  \"queries remaining\": {1}, \"next reset time\": {2}.", apiInfo[0], apiInfo[1], apiInfo[2]));
@@ -2154,12 +2155,12 @@ namespace DocuSignVaultApp
                             if (Helper.CheckPropertyValue(Configuration.MF_PD_DocuSign_Progress))
                             {
                                 // Check if newly added signers or normal signers signed
-                                if (allAddedSignersSignedList.Count != 0 || numberOfSignersMarkedForCompletedState < mfDocs.Envelope.Recipients.Signers.Count)
+                                if (allAddedSignersSignedList.Count != 0 || numberOfSignersMarkedForCompletedState <= mfDocs.Envelope.Recipients.Signers.Count)
                                 {
                                     // Progress is rewritten when added signers have results, or
-                                    // when the last group's counts fall below the envelope's
-                                    // signer count. The value is completed signers over all
-                                    // signers, such as 2/3.
+                                    // when the last group's counts do not exceed the envelope's
+                                    // signer count, as for a group that holds all its signers.
+                                    // The value is completed signers over all signers, such as 2/3.
                                     var progressProperty = new PropertyValue();
                                     progressProperty.PropertyDef = (int)Configuration.MF_PD_DocuSign_Progress;
                                     progressProperty.Value.Value = CountSigningProgress(mfDocs.Envelope);
@@ -3486,6 +3487,7 @@ namespace DocuSignVaultApp
                 if (IsValid(PermanentVault))
                 {
                     GetAllWorkflowConfigurations();
+                    objectRange = objectRange ?? new MFObjectIDRange(PermanentVault);
                 }
             }
         }

@@ -6,6 +6,7 @@ using MFiles.VAF.Configuration.Domain.ClientDirective;
 using MFilesAPI;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -256,12 +257,14 @@ namespace DocuSignVaultApp.Tests
 		public void RecurringFetch_DeclineBringsDeclinedStateAndUnknownEnvelopeIsRemoved()
 		{
 			using var host = new Host();
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
 			host.Transition(1, "TR.DocuSign.Send");
 			host.Sign(1, "signer1@example.com", "Wrong terms");
 			var unknown = new PropertyValue { PropertyDef = host.Prop("PD.DocuSign.Envelope") };
 			unknown.TypedValue.SetValue(MFDataType.MFDatatypeText, Guid.NewGuid().ToString());
 			host.CheckIn(3, unknown);
-			host.RunTasks();
+			try { host.RunTasks(); } finally { CultureInfo.CurrentCulture = culture; }
 			Assert.Equal("Declined", host.State(1));
 			Assert.Equal("Signer One", host.Text(1, "PD.Signers.Declined"));
 			Assert.Equal("removed", host.Text(3, "PD.DocuSign.Status"));
@@ -375,6 +378,28 @@ namespace DocuSignVaultApp.Tests
 			host.Store.FileContents[(file.ID, file.Version)] = new byte[] { 1, 2, 3 };
 			Assert.ThrowsAny<Exception>(() => host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "bob"));
 			Assert.Empty(host.Server.Envelopes);
+		}
+
+		[Fact]
+		public void RecurringFetch_WritesProgressForASingleSignerGroup()
+		{
+			using var host = new Host();
+			host.Transition(2, "TR.DocuSign.Send");
+			host.Sign(2, "signer1@example.com");
+			host.RunTasks();
+			Assert.Equal("1/2", host.Text(2, "PD.DocuSign.Progress"));
+		}
+
+		[Fact]
+		public void RecurringFetch_AfterTheFirstConfigurationSaveRunsWithoutError()
+		{
+			using var host = new Host(configure: false);
+			host.App.SaveConfiguration(host.Config("config.json"));
+			host.Call("OpenSenderView", "[\"0\",\"3\",\"-1\"]", "bob");
+			var log = new StringWriter();
+			MFiles.VAF.Common.SysUtils.Log = log;
+			try { host.RunTasks(); } finally { MFiles.VAF.Common.SysUtils.Log = Console.Error; }
+			Assert.DoesNotContain("[Error]", log.ToString());
 		}
 
 		[Theory]
