@@ -204,7 +204,7 @@ namespace DocuSignVaultApp
             }
 
             // Check that signature type is valid
-            bool bValidateSignaturetype = false;
+            bool signatureProvidersFetched = false;
             string errorMessageSignatureType = "";
             List<DocuSign.eSign.Model.AccountSignatureProvider> supportedSignatureProviders = new List<DocuSign.eSign.Model.AccountSignatureProvider>();
             if (credentialError == null)
@@ -212,7 +212,7 @@ namespace DocuSignVaultApp
                 try
                 {
                     supportedSignatureProviders = this.MFDocuSign.GetSupportedSignatureProviders();
-                    bValidateSignaturetype = true;
+                    signatureProvidersFetched = true;
                 }
                 catch (Exception ec)
                 {                    
@@ -223,7 +223,7 @@ namespace DocuSignVaultApp
             // Validate additional workflows.
             List<int> workFlowIds = new List<int>();
             Dictionary<int, List<int>> signerGroupIds = new Dictionary<int, List<int>>();
-            Dictionary<int, List<int>> signingProcessFollowIds = new Dictionary<int, List<int>>();
+            Dictionary<int, List<int>> trackingPropertyIds = new Dictionary<int, List<int>>();
             bool needAccessCodeProperty = false;
             foreach (WorkflowConfiguration wc in config.DocuSign_Workflow_Conf)
             {
@@ -285,7 +285,7 @@ namespace DocuSignVaultApp
                             }                            
 
                             // Validate Signature Type.
-                            if (bValidateSignaturetype)
+                            if (signatureProvidersFetched)
                             {
                                 SignatureType signatureType = (SignatureType)sg.propertyList.signatureType;
                                 if (!IsSupportedSignatureType(supportedSignatureProviders, signatureType))
@@ -296,15 +296,15 @@ namespace DocuSignVaultApp
                             // Check that aliases are configured properly.
                             if (sg.pendingSignersAlias != null && sg.signedSignersAlias != null && sg.declinedSignersAlias != null)
                             {
-                                if (signingProcessFollowIds.ContainsKey(wc.MF_WF_DocuSign.ID))
+                                if (trackingPropertyIds.ContainsKey(wc.MF_WF_DocuSign.ID))
                                 {
-                                    if (!signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.pendingSignersAlias.ID) &&
-                                        !signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.signedSignersAlias.ID) &&
-                                        !signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Contains(sg.declinedSignersAlias.ID))
+                                    if (!trackingPropertyIds[wc.MF_WF_DocuSign.ID].Contains(sg.pendingSignersAlias.ID) &&
+                                        !trackingPropertyIds[wc.MF_WF_DocuSign.ID].Contains(sg.signedSignersAlias.ID) &&
+                                        !trackingPropertyIds[wc.MF_WF_DocuSign.ID].Contains(sg.declinedSignersAlias.ID))
                                     {
-                                        signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Add(sg.pendingSignersAlias.ID);
-                                        signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Add(sg.signedSignersAlias.ID);
-                                        signingProcessFollowIds[wc.MF_WF_DocuSign.ID].Add(sg.declinedSignersAlias.ID);
+                                        trackingPropertyIds[wc.MF_WF_DocuSign.ID].Add(sg.pendingSignersAlias.ID);
+                                        trackingPropertyIds[wc.MF_WF_DocuSign.ID].Add(sg.signedSignersAlias.ID);
+                                        trackingPropertyIds[wc.MF_WF_DocuSign.ID].Add(sg.declinedSignersAlias.ID);
                                     }
                                     else
                                     {
@@ -317,7 +317,7 @@ namespace DocuSignVaultApp
                                     tempList.Add(sg.pendingSignersAlias.ID);
                                     tempList.Add(sg.signedSignersAlias.ID);
                                     tempList.Add(sg.declinedSignersAlias.ID);
-                                    signingProcessFollowIds.Add(wc.MF_WF_DocuSign.ID, tempList);
+                                    trackingPropertyIds.Add(wc.MF_WF_DocuSign.ID, tempList);
                                 }
                             }
                             else if (sg.pendingSignersAlias != null || sg.signedSignersAlias != null || sg.declinedSignersAlias != null)
@@ -400,7 +400,7 @@ namespace DocuSignVaultApp
 
             if (errorMessageSignatureType.Length > 0)
             {
-                if (bValidateSignaturetype)
+                if (signatureProvidersFetched)
                 {
                     errorMessageSignatureType += "\nWhen the DocuSign account has organizations with different signature types, this warning can be incorrect.";
                     yield return new ValidationFinding(ValidationFindingType.Warning, "DocuSign signature types are faulty.", "DocuSign signature type is not supported by current DocuSign account.\n\n" + errorMessageSignatureType);
@@ -415,17 +415,17 @@ namespace DocuSignVaultApp
         /// <summary>
         /// Checks whether a DocuSign signature type is supported by the provided account.
         /// </summary>
-        /// <param name="supportedSignatureTypes">Supported signature providers retrieved with the GetAccountSignatureProvider API.
+        /// <param name="supportedSignatureProviders">Supported signature providers retrieved with the GetAccountSignatureProvider API.
         /// The providers are from the email service perspective, so each signature type may require certain email service providers.
         /// The provider name is not the same for all signature types. E.g. IDnow signature type is called DocuSign_EU_Qualified_IDnow_TSP in the GetAccountSignatureProvider response.
         /// The email service provider determines the billing code and also which signing method is used to sign the envelope.</param>
-        /// <param name="signaturetype">The signature type to check</param>
+        /// <param name="signatureType">The signature type to check</param>
         /// <returns></returns>
-        protected static bool IsSupportedSignatureType(List<DocuSign.eSign.Model.AccountSignatureProvider> supportedSignatureTypes, SignatureType signaturetype)
+        protected static bool IsSupportedSignatureType(List<DocuSign.eSign.Model.AccountSignatureProvider> supportedSignatureProviders, SignatureType signatureType)
         {
             // The signature type to provider name mapping here is based on https://developers.docusign.com/docs/esign-rest-api/reference/accounts/accountsignatureproviders/listsignatureproviders/
             string providerName;
-            switch (signaturetype)
+            switch (signatureType)
             {
                 case SignatureType.DocuSignDefault:
                     // No need to specify a provider
@@ -448,12 +448,12 @@ namespace DocuSignVaultApp
             }
 
             // Don't check when explicitly selecting the default signature method
-            if (signaturetype == SignatureType.DocuSignDefault)
+            if (signatureType == SignatureType.DocuSignDefault)
             {
                 return true;
             }
 
-            return supportedSignatureTypes.Exists(asp => String.Equals(asp.SignatureProviderName, providerName, StringComparison.OrdinalIgnoreCase));
+            return supportedSignatureProviders.Exists(asp => String.Equals(asp.SignatureProviderName, providerName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

@@ -64,8 +64,8 @@ namespace DocuSignVaultApp
         private object LockFetchChanges = new object();
         /// <summary>
         /// Guards the stored object-ID range written after a workflow send. BeforeCheckInChanges
-        /// takes it with TryEnter, so when it is busy the range update for that send is skipped
-        /// rather than blocking the check-in.
+        /// waits for it (TryEnter with an infinite timeout), so a concurrent send's check-in waits
+        /// and the range update is never skipped.
         /// </summary>
         private object LockNvsChanges = new object();
 
@@ -105,15 +105,14 @@ namespace DocuSignVaultApp
 
         // Allowed Signer Groups
         private Dictionary<int, List<int>> allowedSignerGroupsDict = new Dictionary<int, List<int>>();
-        // Signer Group
-        //     property object id
+        // Object ID
+        //     signer group ID
         //         array of signers verbose info (objectId, name, email, timestamp, status, reason)
         public Dictionary<int, Dictionary<int, List<SignedObjectInfo>>> allNewSignersSignedObjectsInfo = new Dictionary<int, Dictionary<int, List<SignedObjectInfo>>>();
         //     Added signers together with their info
         public Dictionary<int, List<SignedInfo>> allNewAddedSignersSignedInfo = new Dictionary<int, List<SignedInfo>>();
 
-        // Main workflow:
-        //     workflow ID
+        // Workflow ID
         //         signer group ID
         //             signer group properties
         public Dictionary<int, Dictionary<int, TrackingInfo>> trackSigningProcessPropertiesDict = new Dictionary<int, Dictionary<int, TrackingInfo>>();
@@ -181,7 +180,7 @@ namespace DocuSignVaultApp
         /// status setting both point at property 1001, the second call returns "Property ID is same
         /// with MF_PD_DocuSign_Envelope."
         /// </summary>
-        protected string checkUniqueProperty(Dictionary<int, string> properties, MFIdentifier property, string propertyName) //System.Linq elements
+        protected string checkUniqueProperty(Dictionary<int, string> properties, MFIdentifier property, string propertyName)
         {
             string errorMsg = "";
             try
@@ -284,12 +283,11 @@ namespace DocuSignVaultApp
                 yield return new ValidationFinding(ValidationFindingType.Error, propertyName, errorMsg);
             }
 
-            // check mapping between workflow and signer groups
-            bool bValidateSignaturetype = false;
+            bool signatureProvidersFetched = false;
             string errorMessageSignatureType = "";
             var supportedSignatureProviders = new List<AccountSignatureProvider>();
             // Providers are fetched only with working credentials. If fetching fails, the message
-            // is kept but bValidateSignaturetype stays false, which later turns it into a
+            // is kept but signatureProvidersFetched stays false, which later turns it into a
             // could-not-be-fetched warning. With failing credentials neither signature-type
             // warning is produced.
             if (credentialError == null)
@@ -297,7 +295,7 @@ namespace DocuSignVaultApp
                 try
                 {
                     supportedSignatureProviders = MFDocuSign.GetSupportedSignatureProviders();
-                    bValidateSignaturetype = true;
+                    signatureProvidersFetched = true;
                 }
                 catch (System.Exception e)
                 {
@@ -306,7 +304,7 @@ namespace DocuSignVaultApp
             }
             var workFlowIds = new List<int>();
             var signerGroupIds = new Dictionary<int, List<int>>();
-            var signingProcessFollowIds = new Dictionary<int, List<int>>();
+            var trackingPropertyIds = new Dictionary<int, List<int>>();
             var needAccessCodeProperty = false;
             var needSignatureTypePasswordProperty = false;
 
@@ -332,20 +330,20 @@ namespace DocuSignVaultApp
                     continue;
                 }
 
-                foreach (WorkflowConfiguration.SignerGroup groups in workFlowConf.signerGroupsList)
+                foreach (WorkflowConfiguration.SignerGroup signerGroup in workFlowConf.signerGroupsList)
                 {
                     // Groups without a signer-group property are skipped silently and never reach
                     // the duplicate or tracking checks.
-                    if (groups == null || groups.signerGroupAlias == null) continue;
+                    if (signerGroup == null || signerGroup.signerGroupAlias == null) continue;
 
                     // These two flags span all workflows. They only decide whether the vault-wide
                     // access-code and password properties are demanded after the loop.
-                    if (groups.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.AccessCode)
+                    if (signerGroup.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.AccessCode)
                     {
                         needAccessCodeProperty = true;
                     }
 
-                    if (groups.propertyList.signatureType == (int)SignatureType.EUAdvancedOneTimePassword)
+                    if (signerGroup.propertyList.signatureType == (int)SignatureType.EUAdvancedOneTimePassword)
                     {
                         needSignatureTypePasswordProperty = true;
                     }
@@ -354,9 +352,9 @@ namespace DocuSignVaultApp
                     // number, which the phone alias check below enforces.
                     bool hasPhoneAuthenticationOrSignatureType = false;
 
-                    if ((groups.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.Sms
-                        || groups.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.Phone
-                        || groups.propertyList.signatureType == (int)SignatureType.IDnow))
+                    if ((signerGroup.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.Sms
+                        || signerGroup.propertyList.recipientAuthenticationType == (int)RecipientAuthentication.Phone
+                        || signerGroup.propertyList.signatureType == (int)SignatureType.IDnow))
                     {
                         hasPhoneAuthenticationOrSignatureType = true;
                     }
@@ -365,83 +363,83 @@ namespace DocuSignVaultApp
                     // are skipped. The same group in two different workflows is allowed.
                     if (signerGroupIds.ContainsKey(workFlowConf.MF_WF_DocuSign.ID))
                     {
-                        if (!signerGroupIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.signerGroupAlias.ID))
+                        if (!signerGroupIds[workFlowConf.MF_WF_DocuSign.ID].Contains(signerGroup.signerGroupAlias.ID))
                         {
-                            signerGroupIds[workFlowConf.MF_WF_DocuSign.ID].Add(groups.signerGroupAlias.ID);
+                            signerGroupIds[workFlowConf.MF_WF_DocuSign.ID].Add(signerGroup.signerGroupAlias.ID);
                         }
                         else
                         {
-                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but you can't configure the signer group \"{0}\" because the same signer group already exists.", groups.signerGroupAlias.Alias));
+                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but you can't configure the signer group \"{0}\" because the same signer group already exists.", signerGroup.signerGroupAlias.Alias));
                             continue;
                         }
                     }
                     else
                     {
                         var list = new List<int>();
-                        list.Add(groups.signerGroupAlias.ID);
+                        list.Add(signerGroup.signerGroupAlias.ID);
                         signerGroupIds.Add(workFlowConf.MF_WF_DocuSign.ID, list);
                     }
 
                     // Example: a group with phone authentication and no phone alias yields one
                     // error naming that group.
-                    if (hasPhoneAuthenticationOrSignatureType && !Helper.CheckPropertyValue(groups.phoneAlias))
+                    if (hasPhoneAuthenticationOrSignatureType && !Helper.CheckPropertyValue(signerGroup.phoneAlias))
                     {
-                        yield return new ValidationFinding(ValidationFindingType.Error, "phoneAlias", String.Format("To use the selected signature type for the signer group \"{0}\" specify the signer's phone number.", groups.Name));
+                        yield return new ValidationFinding(ValidationFindingType.Error, "phoneAlias", String.Format("To use the selected signature type for the signer group \"{0}\" specify the signer's phone number.", signerGroup.Name));
                     }
 
                     // Unsupported types are only appended to a text that becomes a single warning
                     // after the loop, so they never block saving the configuration.
-                    if (bValidateSignaturetype)
+                    if (signatureProvidersFetched)
                     {
-                        SignatureType signatureType = (SignatureType)groups.propertyList.signatureType;
+                        SignatureType signatureType = (SignatureType)signerGroup.propertyList.signatureType;
                         if (!IsSupportedSignatureType(supportedSignatureProviders, signatureType))
                         {
-                            errorMessageSignatureType += string.Format("Workflow: \"{0}\" Signer Group: \"{1}\" Signature Type: \"{2}\".\n", workFlowConf.Name, groups.Name, signatureType.ToString());
+                            errorMessageSignatureType += string.Format("Workflow: \"{0}\" Signer Group: \"{1}\" Signature Type: \"{2}\".\n", workFlowConf.Name, signerGroup.Name, signatureType.ToString());
                         }
                     }
 
                     // When all three tracking properties are configured, the first group of a
                     // workflow starts that workflow's list. Later groups are rejected when any
                     // of their IDs is already in the list; otherwise their IDs are appended.
-                    if (groups.pendingSignersAlias != null && groups.signedSignersAlias != null && groups.declinedSignersAlias != null)
+                    if (signerGroup.pendingSignersAlias != null && signerGroup.signedSignersAlias != null && signerGroup.declinedSignersAlias != null)
                     {
-                        if (!signingProcessFollowIds.ContainsKey(workFlowConf.MF_WF_DocuSign.ID))
+                        if (!trackingPropertyIds.ContainsKey(workFlowConf.MF_WF_DocuSign.ID))
                         {
                             var followList = new List<int>();
-                            followList.Add(groups.pendingSignersAlias.ID);
-                            followList.Add(groups.signedSignersAlias.ID);
-                            followList.Add(groups.declinedSignersAlias.ID);
-                            signingProcessFollowIds.Add(workFlowConf.MF_WF_DocuSign.ID, followList);
+                            followList.Add(signerGroup.pendingSignersAlias.ID);
+                            followList.Add(signerGroup.signedSignersAlias.ID);
+                            followList.Add(signerGroup.declinedSignersAlias.ID);
+                            trackingPropertyIds.Add(workFlowConf.MF_WF_DocuSign.ID, followList);
                         }
-                        else if (signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.pendingSignersAlias.ID)
-                            || signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.signedSignersAlias.ID)
-                            || signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Contains(groups.declinedSignersAlias.ID))
+                        else if (trackingPropertyIds[workFlowConf.MF_WF_DocuSign.ID].Contains(signerGroup.pendingSignersAlias.ID)
+                            || trackingPropertyIds[workFlowConf.MF_WF_DocuSign.ID].Contains(signerGroup.signedSignersAlias.ID)
+                            || trackingPropertyIds[workFlowConf.MF_WF_DocuSign.ID].Contains(signerGroup.declinedSignersAlias.ID))
                         {
-                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but you can't configure the properties \"{0}, {1}, {2}\" because one of them already exists for some other signer group.", groups.pendingSignersAlias.Alias, groups.signedSignersAlias.Alias, groups.declinedSignersAlias.Alias));
+                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but you can't configure the properties \"{0}, {1}, {2}\" because one of them already exists for some other signer group.", signerGroup.pendingSignersAlias.Alias, signerGroup.signedSignersAlias.Alias, signerGroup.declinedSignersAlias.Alias));
                         }
                         else
                         {
-                            signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Add(groups.pendingSignersAlias.ID);
-                            signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Add(groups.signedSignersAlias.ID);
-                            signingProcessFollowIds[workFlowConf.MF_WF_DocuSign.ID].Add(groups.declinedSignersAlias.ID);
+                            trackingPropertyIds[workFlowConf.MF_WF_DocuSign.ID].Add(signerGroup.pendingSignersAlias.ID);
+                            trackingPropertyIds[workFlowConf.MF_WF_DocuSign.ID].Add(signerGroup.signedSignersAlias.ID);
+                            trackingPropertyIds[workFlowConf.MF_WF_DocuSign.ID].Add(signerGroup.declinedSignersAlias.ID);
                         }
                     }
-                    else if (groups.pendingSignersAlias != null || groups.signedSignersAlias != null || groups.declinedSignersAlias != null)
+                    else if (signerGroup.pendingSignersAlias != null || signerGroup.signedSignersAlias != null || signerGroup.declinedSignersAlias != null)
                     {
                         // When one or two of the three tracking properties are set, each missing
                         // one gets its own error. A group with only Signed set therefore produces
                         // two errors.
-                        if (groups.pendingSignersAlias == null)
+                        if (signerGroup.pendingSignersAlias == null)
                         {
-                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but \"Waiting for Signers\" property cannot be empty if either \"Signed by Signers\" or \"Declined by Signers\" property configurations are defined."));
+                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", "Sorry, but \"Waiting for Signers\" property cannot be empty if either \"Signed by Signers\" or \"Declined by Signers\" property configurations are defined.");
                         }
-                        if (groups.signedSignersAlias == null)
+                        if (signerGroup.signedSignersAlias == null)
                         {
-                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but \"Signed by Signers\" property cannot be empty if either \"Waiting for Signers\" or \"Declined by Signers\" property configurations are defined."));
+                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", "Sorry, but \"Signed by Signers\" property cannot be empty if either \"Waiting for Signers\" or \"Declined by Signers\" property configurations are defined.");
                         }
-                        if (groups.declinedSignersAlias == null)
+                        if (signerGroup.declinedSignersAlias == null)
                         {
-                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", String.Format("Sorry, but \"Declined by Signers\" property cannot be empty if either \"Waiting for Signers\" or \"Signed by Signers\" property configurations are defined."));
+                            yield return new ValidationFinding(ValidationFindingType.Error, "signerGroupAlias", "Sorry, but \"Declined by Signers\" property cannot be empty if either \"Waiting for Signers\" or \"Signed by Signers\" property configurations are defined.");
                         }
                     }
                 }
@@ -451,7 +449,7 @@ namespace DocuSignVaultApp
 
                 // Both transitions are looked up only when both are configured. If either is
                 // missing, both stay null and both not-set errors below are reported.
-                StateTransition sToFrom = null;
+                StateTransition unsignedToSent = null;
                 StateTransition sentToVoided = null;
 
                 if (workFlowConf.MF_SC_DocuSign_Unsigned_SentForSigning != null && workFlowConf.MF_SC_DocuSign_SentForSigning_VoidSigning != null)
@@ -460,7 +458,7 @@ namespace DocuSignVaultApp
                     {
                         if (st.ID.Equals(workFlowConf.MF_SC_DocuSign_Unsigned_SentForSigning.ID))
                         {
-                            sToFrom = st;
+                            unsignedToSent = st;
                         }
                         if (st.ID.Equals(workFlowConf.MF_SC_DocuSign_SentForSigning_VoidSigning.ID))
                         {
@@ -471,9 +469,9 @@ namespace DocuSignVaultApp
 
                 // The send transition must lead from the configured Unsigned state to Sent for
                 // Signing. The state pair is compared only when both states are configured.
-                if (sToFrom != null)
+                if (unsignedToSent != null)
                 {
-                    if (workFlowConf.MF_ST_DocuSign_SentForSigning != null && workFlowConf.MF_ST_DocuSign_Unsigned != null && ((sToFrom.FromState != workFlowConf.MF_ST_DocuSign_Unsigned.ID) || (sToFrom.ToState != workFlowConf.MF_ST_DocuSign_SentForSigning.ID)))
+                    if (workFlowConf.MF_ST_DocuSign_SentForSigning != null && workFlowConf.MF_ST_DocuSign_Unsigned != null && ((unsignedToSent.FromState != workFlowConf.MF_ST_DocuSign_Unsigned.ID) || (unsignedToSent.ToState != workFlowConf.MF_ST_DocuSign_SentForSigning.ID)))
                     {
                         yield return new ValidationFinding(ValidationFindingType.Error, "MF_SC_DocuSign_Unsigned_SentForSigning", "Sorry, but you can't configure the state transition \"" + workFlowConf.MF_SC_DocuSign_Unsigned_SentForSigning.Alias + "\" because of invalid to/from workflow state");
                     }
@@ -514,10 +512,10 @@ namespace DocuSignVaultApp
                 }
             }
             // Non-empty text means either that unsupported types were found or that the provider
-            // list could not be fetched; bValidateSignaturetype tells the two apart.
+            // list could not be fetched; signatureProvidersFetched tells the two apart.
             if (errorMessageSignatureType.Length > 0)
             {
-                if (bValidateSignaturetype)
+                if (signatureProvidersFetched)
                 {
                     // The account may mix organizations with different providers, so this is
                     // issued as a warning carrying that caveat rather than as an error.
@@ -539,25 +537,25 @@ namespace DocuSignVaultApp
         /// accepted, and a value outside the switch returns false. Example: EUAdvanced is accepted
         /// when the list holds UniversalSignaturePen_OpenTrust_Hash_TSP in any letter case.
         /// </summary>
-        protected static bool IsSupportedSignatureType(List<AccountSignatureProvider> supportedSignatureTypes, SignatureType signaturetype)
+        protected static bool IsSupportedSignatureType(List<AccountSignatureProvider> supportedSignatureProviders, SignatureType signatureType)
         {
             string providerName;
-            switch (signaturetype)
+            switch (signatureType)
             {
                 case SignatureType.DocuSignDefault:
                     providerName = ""; break;
                 case SignatureType.DSEmail:
-                    providerName = "ds_email"; break;
+                    providerName = MFDocuSign.DsEmailProviderName; break;
                 case SignatureType.DSElectronic:
-                    providerName = "UniversalSignaturePen_ImageOnly"; break;
+                    providerName = MFDocuSign.DsElectronicProviderName; break;
                 case SignatureType.EUAdvanced:
-                    providerName = "UniversalSignaturePen_OpenTrust_Hash_TSP"; break;
+                    providerName = MFDocuSign.EuAdvancedProviderName; break;
                 // Shares its provider with EUAdvanced. The one-time password is supplied
                 // separately, as the password passed to AddSigners.
                 case SignatureType.EUAdvancedOneTimePassword:
-                    providerName = "UniversalSignaturePen_OpenTrust_Hash_TSP"; break;
+                    providerName = MFDocuSign.EuAdvancedProviderName; break;
                 case SignatureType.IDnow:
-                    providerName = "DocuSign_EU_Qualified_IDnow_TSP"; break;
+                    providerName = MFDocuSign.IdNowProviderName; break;
                 case SignatureType.SignerHeldEUQualified:
                     providerName = "UniversalSignaturePen_Signer_Held_EU_Qualified"; break;
                 default:
@@ -565,8 +563,8 @@ namespace DocuSignVaultApp
             }
             // The empty provider name of DocuSignDefault is never compared, because the first
             // operand already returns true.
-            return signaturetype == SignatureType.DocuSignDefault ||
-                    supportedSignatureTypes.Exists(asp => String.Equals(asp.SignatureProviderName, providerName, StringComparison.OrdinalIgnoreCase));
+            return signatureType == SignatureType.DocuSignDefault ||
+                    supportedSignatureProviders.Exists(asp => String.Equals(asp.SignatureProviderName, providerName, StringComparison.OrdinalIgnoreCase));
         }
         /// <summary>
         /// Runs after an admin saves the configuration. The metadata cache is refreshed first so
@@ -592,8 +590,7 @@ namespace DocuSignVaultApp
                     TokenProvider.Reset();
                     TokenProvider.GetIntegrationTokens();
 
-                    bool used = true;
-                    GetAzureConfiguration(in used);
+                    GetAzureConfiguration(true);
                 }
                 // Workflow caches are rebuilt only for a valid configuration. An invalid save
                 // leaves the previous caches in place while SuccessfullyStarted becomes false.
@@ -656,7 +653,7 @@ namespace DocuSignVaultApp
         private DocuSignTokenProvider TokenProvider => LazyInitializer
             .EnsureInitialized(ref tokenProvider, () =>
                 new DocuSignTokenProvider(
-                    requestTokens: CurrentUserId => DocuSignAuthorization.RequestTokens(this, CurrentUserId),
+                    requestTokens: userId => DocuSignAuthorization.RequestTokens(this, userId),
                     getIntegrationUserId: () => CurrentConfiguration().DocuSign_UserId));
 
         public DocuSignTokens GetIntegrationTokens() { return TokenProvider.GetIntegrationTokens(); }
@@ -665,9 +662,9 @@ namespace DocuSignVaultApp
         /// Asks the cloud function only when nothing is cached or the caller says the user or
         /// environment changed.
         /// </summary>
-        private AzureConfiguration GetAzureConfiguration(in bool used)
+        private AzureConfiguration GetAzureConfiguration(in bool forceRefresh)
         {
-            if (azureConfiguration == null || used)
+            if (azureConfiguration == null || forceRefresh)
                 azureConfiguration = MFAzureBridge.CallAzureFunction<AzureConfiguration>(this, "GetAzureConfiguration", new List<KeyValuePair<string, string>>());
             return azureConfiguration;
         }
@@ -710,8 +707,7 @@ namespace DocuSignVaultApp
             }
             catch (System.Exception e)
             {
-                var errorMessage = e.Message;
-                return DocuSignAuthorization.UserReadableErrorMessage(errorMessage);
+                return DocuSignAuthorization.UserReadableErrorMessage(e.Message);
             }
 
             return "";
@@ -731,8 +727,8 @@ namespace DocuSignVaultApp
             status.ShowUserErrors = true;
 
             // The running assembly's version is shown in the heading.
-            var v = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            var welcomePanel = new DashboardPanel() { InnerContent = new DashboardCustomContent("<h1>M-Files for DocuSign v." + v + "</h1>This application integrates DocuSign and M-Files." +
+            var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            var welcomePanel = new DashboardPanel() { InnerContent = new DashboardCustomContent("<h1>M-Files for DocuSign v." + version + "</h1>This application integrates DocuSign and M-Files." +
                             "<br/>Allowing vault users to send documents from M-Files to DocuSign and request recipients to complete an action, such as signing the document, in DocuSign." +
                             "<br/>When a vault user sends a document for signing, the recipients get an email notification from DocuSign." +
                             "<br/>The document and its metadata, such as the status, are updated in M-Files when a recipient completes an action in DocuSign.")
@@ -987,8 +983,7 @@ namespace DocuSignVaultApp
                     {
                         var directive = new AuthenticateUser();
 
-                        bool used = false;
-                        AzureConfiguration azure = GetAzureConfiguration(in used);
+                        AzureConfiguration azure = GetAzureConfiguration(false);
 
                         // The request is marked as the default, scope-dependent option and carries
                         // this application's GUID as its repository ID. The five configuration
@@ -1062,11 +1057,11 @@ namespace DocuSignVaultApp
         [VaultExtensionMethod("GetButtonConfiguration", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
         string GetButtonConfiguration(EventHandlerEnvironment env)
         {
-            var qcb = this.Configuration.QuickSendAndSignPropConf.DocuSign_Quick_Send_and_Sign_Enabled;
-            var qrb = this.Configuration.QuickSendAndSignPropConf.QuickSendAndSignRestrictionPropConf.DocuSign_Show_Only_With_Edit_Permission_Enabled;
-            var mVersion = new MFilesVersionClass { Major = 24, Minor = 2, Build = 13419 };
-            var isModern = this.PermanentVault.GetServerVersionOfVault().CompareTo(mVersion) >= 0; // new WebUI is supported only on >=24.2 versions.
-            return JsonConvert.SerializeObject(new List<bool> { qcb, qrb, isModern });
+            var quickSendEnabled = this.Configuration.QuickSendAndSignPropConf.DocuSign_Quick_Send_and_Sign_Enabled;
+            var editPermissionRequired = this.Configuration.QuickSendAndSignPropConf.QuickSendAndSignRestrictionPropConf.DocuSign_Show_Only_With_Edit_Permission_Enabled;
+            var minimumModernVersion = new MFilesVersionClass { Major = 24, Minor = 2, Build = 13419 };
+            var isModern = this.PermanentVault.GetServerVersionOfVault().CompareTo(minimumModernVersion) >= 0; // new WebUI is supported only on >=24.2 versions.
+            return JsonConvert.SerializeObject(new List<bool> { quickSendEnabled, editPermissionRequired, isModern });
         }
 
         /// <summary>
@@ -1079,8 +1074,7 @@ namespace DocuSignVaultApp
             var list = new List<int>();
             foreach (var item in Configuration.QuickSendAndSignPropConf.QuickSendAndSignRestrictionPropConf.AllowedStates)
             {
-                int id = item.DocuSign_Enabled_Workflow_State;
-                list.Add(id);
+                list.Add(item.DocuSign_Enabled_Workflow_State);
             }
             return JsonConvert.SerializeObject(list);
         }
@@ -1095,8 +1089,7 @@ namespace DocuSignVaultApp
             var list = new List<int>();
             foreach (var item in Configuration.QuickSendAndSignPropConf.QuickSendAndSignRestrictionPropConf.AllowedObjectTypes)
             {
-                int id = item.DocuSign_Enabled_Type;
-                list.Add(id);
+                list.Add(item.DocuSign_Enabled_Type);
             }
             return JsonConvert.SerializeObject(list);
         }
@@ -1203,7 +1196,7 @@ namespace DocuSignVaultApp
 
             // The lookup read from property 38 is compared with the configured workflow IDs. A
             // match means the object is handled by that workflow, so quick send is refused.
-            var property = objectVersionAndProperties.Properties.GetProperty(38);
+            var property = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow);
 
             if (property != null && !property.Value.IsNULL() && allWorkflowIDs.Contains(property.Value.GetLookupID()))
             {
@@ -1372,7 +1365,7 @@ namespace DocuSignVaultApp
 
                         // Uploads run only when Retrieve returned a list. A thrown exception or a
                         // null result skips both the uploads and the removed-envelope marking.
-                        bool fetchThroughApi = false;
+                        bool retrieveSucceeded = false;
                         try
                         {
                             // Retrieve receives the open objects and all workflow and Sent for
@@ -1381,7 +1374,7 @@ namespace DocuSignVaultApp
                             envelopeDocsList = MFDocuSign.Retrieve(envObjDict, Configuration, allWorkflowIDs.ToArray(), allSentForSigningStateIDs.ToArray(), ref missingEnvelopesOnServer, ref apiInfo);
                             if (envelopeDocsList != null)
                             {
-                                fetchThroughApi = true;
+                                retrieveSucceeded = true;
                             }
 
                         }
@@ -1394,7 +1387,7 @@ namespace DocuSignVaultApp
                             }
                         }
 
-                        if (fetchThroughApi)
+                        if (retrieveSucceeded)
                         {
                             // Per-envelope failures do not stop the loop. Example: with five
                             // failures, the first three are logged in detail, the fourth logs one
@@ -1514,10 +1507,10 @@ namespace DocuSignVaultApp
 
                 // The lookups read from properties 38 and 99 are compared below with the
                 // configured workflow IDs and the configured transition IDs.
-                var workflowProperty = objectVersionAndProperties.Properties.GetProperty(38);
-                var stateProperty = objectVersionAndProperties.Properties.GetProperty(99);
+                var workflowProperty = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow);
+                var stateTransitionProperty = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
 
-                if (workflowProperty != null && !workflowProperty.Value.IsNULL() && stateProperty != null && !stateProperty.Value.IsNULL())
+                if (workflowProperty != null && !workflowProperty.Value.IsNULL() && stateTransitionProperty != null && !stateTransitionProperty.Value.IsNULL())
                 {
                     // check if init or void action starts
                     foreach (WorkflowConfiguration workConf in Configuration.DocuSign_Workflow_Conf)
@@ -1525,15 +1518,15 @@ namespace DocuSignVaultApp
                         // Only the configuration of the object's own workflow is considered.
                         if (workflowProperty.Value.GetLookupID() == workConf.MF_WF_DocuSign.ID)
                         {
-                            int lookupIdUnsignedToSentForSigning = workConf.MF_SC_DocuSign_Unsigned_SentForSigning.ID;
-                            int lookupIdSenForSigningToVoided = workConf.MF_SC_DocuSign_SentForSigning_VoidSigning.ID;
+                            int sendTransitionId = workConf.MF_SC_DocuSign_Unsigned_SentForSigning.ID;
+                            int voidTransitionId = workConf.MF_SC_DocuSign_SentForSigning_VoidSigning.ID;
 
-                            if (stateProperty.Value.GetLookupID() == lookupIdUnsignedToSentForSigning)
+                            if (stateTransitionProperty.Value.GetLookupID() == sendTransitionId)
                             {
                                 triggerApi = true;
                                 configurationWorkflow = workConf;
                             }
-                            if (stateProperty.Value.GetLookupID() == lookupIdSenForSigningToVoided)
+                            if (stateTransitionProperty.Value.GetLookupID() == voidTransitionId)
                             {
                                 // A void is requested only when the stored status is missing or
                                 // not final. For an envelope already in a final state, the void is
@@ -1643,22 +1636,22 @@ namespace DocuSignVaultApp
                     // value keeps routing enabled and only logs an info message.
                     bool disableDocuSignRouting = false;
 
-                    MFIdentifier docuSignIgnoringSignateStateChangesProperty = Configuration.AdvancedPropConf.MF_PD_DocuSign_DisableDocuSignRouting;
-                    if (docuSignIgnoringSignateStateChangesProperty != null)
+                    MFIdentifier disableRoutingProperty = Configuration.AdvancedPropConf.MF_PD_DocuSign_DisableDocuSignRouting;
+                    if (disableRoutingProperty != null)
                     {
-                        if (bool.TryParse(objectVersionAndProperties.Properties.GetProperty( docuSignIgnoringSignateStateChangesProperty.ID)?.TypedValue?.Value?.ToString(), out bool isDocuSignRoutingDisabled))
+                        if (bool.TryParse(objectVersionAndProperties.Properties.GetProperty( disableRoutingProperty.ID)?.TypedValue?.Value?.ToString(), out bool isDocuSignRoutingDisabled))
                         {
                             disableDocuSignRouting = isDocuSignRoutingDisabled;
                         }
                         else
                         {
-                            SysUtils.ReportInfoToEventLog($"Property {docuSignIgnoringSignateStateChangesProperty} is missing from document object {env.ObjVer.ID}");
+                            SysUtils.ReportInfoToEventLog($"Property {disableRoutingProperty} is missing from document object {env.ObjVer.ID}");
                         }
                     }
 
                     // Index passed to AddSigners. It advances for every configured group, empty or
                     // not, so a group's index equals its position in the configuration.
-                    int numberOfSignersUsed = 0;
+                    int routingOrder = 0;
                     MFDocuSignSigners mfSigners = new MFDocuSignSigners(Configuration);
 
                     // Dynamic placeholders from any earlier send are cleared before signers are
@@ -1675,14 +1668,14 @@ namespace DocuSignVaultApp
                     }
 
                     Dictionary<int, Lookups> allSentSignerObjectsLookupsDict = new Dictionary<int, Lookups>();
-                    bool needPhoneAuthentication = false;
+                    bool needSignatureTypePassword = false;
                     bool needAccessCode = false;
 
                     // A workflow with no cached signer groups means the caches were not built for
                     // it, so the send stops with a message for the user.
                     if (!allSignerGroupPropertyIDs.ContainsKey(currentWorkflowID))
                     {
-                        throw new InformationalException(string.Format($"Signer Group properties for Workflow ID:{currentWorkflowID} are missing for document object {env.ObjVer.ID}.")
+                        throw new InformationalException($"Signer Group properties for Workflow ID:{currentWorkflowID} are missing for document object {env.ObjVer.ID}."
                             + " Please verify DocuSign vault app configuration and document properties. The given key was not present in the dictionary.");
                     }
                     // The first pass over populated groups only decides whether an access code or
@@ -1698,7 +1691,7 @@ namespace DocuSignVaultApp
                             }
                             if (signerGroupSignatureTypeProperties[currentWorkflowID][signerGroupID] == SignatureType.EUAdvancedOneTimePassword)
                             {
-                                needPhoneAuthentication = true;
+                                needSignatureTypePassword = true;
                             }
                         }
                     }
@@ -1710,7 +1703,7 @@ namespace DocuSignVaultApp
                     {
                         try
                         {
-                            PropertyValue accessCodeProperty = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, (int)Configuration.AdvancedPropConf.MF_PD_DocuSign_AccessCode);
+                            PropertyValue accessCodeProperty = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, Configuration.AdvancedPropConf.MF_PD_DocuSign_AccessCode.ID);
                             // Does not work with TextBox.
                             accessCode = (int)accessCodeProperty.TypedValue.Value;
                             if (!IsValidAccessCode(accessCode.Value))
@@ -1727,7 +1720,7 @@ namespace DocuSignVaultApp
                     // An empty or whitespace value on the object is replaced by a generated
                     // 16-character password.
                     string signatureTypePassword = null;
-                    if (needPhoneAuthentication)
+                    if (needSignatureTypePassword)
                     {
                         signatureTypePassword = Helper.GetValue(objectVersionAndProperties.Properties, Configuration.AdvancedPropConf.MF_PD_DocuSign_SignatureTypePassword, "");
                         if (string.IsNullOrWhiteSpace(signatureTypePassword))
@@ -1767,7 +1760,7 @@ namespace DocuSignVaultApp
                             }
                             // AddSigners also receives the group's index, the routing switch and
                             // the group ID.
-                            mfSigners.AddSigners(env.Vault, propLookup, signerGroupSignerAuthenticationProperties[currentWorkflowID][signerGroupID], currentSignatureType, propertiesOfSigner[currentWorkflowID][signerGroupID], numberOfSignersUsed, disableDocuSignRouting, accessCode, signatureTypePassword, signerRole, signerGroupID);
+                            mfSigners.AddSigners(env.Vault, propLookup, signerGroupSignerAuthenticationProperties[currentWorkflowID][signerGroupID], currentSignatureType, propertiesOfSigner[currentWorkflowID][signerGroupID], routingOrder, disableDocuSignRouting, accessCode, signatureTypePassword, signerRole, signerGroupID);
 
                             var lookups = new Lookups();
 
@@ -1785,7 +1778,7 @@ namespace DocuSignVaultApp
                             allSentSignerObjectsLookupsDict.Add(signerGroupID, lookups);
                         }
 
-                        numberOfSignersUsed += 1;
+                        routingOrder += 1;
                     }
 
                     // Files are sorted by title so the documents are sent in a stable order.
@@ -1909,7 +1902,7 @@ namespace DocuSignVaultApp
             // Otherwise the upload is skipped and logged, so the next fetch can try again.
             if (!isVoid && vault.ObjectOperations.IsObjectCheckedOut(objectVersionAndProperties.ObjVer.ObjID, false))
             {
-                var started = false;
+                var recovered = false;
 
                 try
                 {
@@ -1917,7 +1910,7 @@ namespace DocuSignVaultApp
                     {
                         ObjVer latestObjVer = vault.ObjectOperations.GetLatestObjVer(objVer.ObjID, true, false);
                         vault.ObjectOperations.UndoCheckout(latestObjVer);
-                        started = true;
+                        recovered = true;
                     }
                 }
                 catch (Exception ex)
@@ -1926,7 +1919,7 @@ namespace DocuSignVaultApp
                 }
                 finally
                 {
-                    if (!started)
+                    if (!recovered)
                     {
                         string debugInfo = "";
                         if (Helper.debug)
@@ -1936,7 +1929,7 @@ namespace DocuSignVaultApp
                         SysUtils.ReportErrorToEventLog(Helper.ObjVerToString(objectVersionAndProperties.ObjVer) + " couldn't be uploaded to the vault " + vault.Name + " " + vault.GetGUID() + " because the document is checked out" + debugInfo + ". The operation will be tried again later.");
                     }
                 }
-                if (!started)
+                if (!recovered)
                 {
                     return;
                 }
@@ -1968,7 +1961,7 @@ namespace DocuSignVaultApp
 
                 // Values are added at increasing positions starting from 1.
                 int count = 1;
-                int numberOfSignersMarkedForCompletedState = 0;
+                int lastGroupSignerCount = 0;
                 PropertyValue envelopeIDProperty = new PropertyValue();
                 envelopeIDProperty.PropertyDef = Configuration.MF_PD_DocuSign_Envelope.ID;
                 envelopeIDProperty.Value.Value = mfDocs.Envelope.EnvelopeId;
@@ -2018,7 +2011,7 @@ namespace DocuSignVaultApp
                         // Signed Signer Info and Progress
                         if (!isVoid)
                         {
-                            // List of signers and information from "Signed By Signers" and "Vital Pending Signers" fields
+                            // List of signers and information from "Signed By Signers" and "Waiting for Signers" fields
                             var allSignerInfoList = new List<SignedInfo>();
                             // For each signer group with results, the candidates are the group's
                             // current Waiting lookups. A signer marked completed moves to Signed,
@@ -2037,7 +2030,7 @@ namespace DocuSignVaultApp
                                 // Checks if signer field properties do not exist
                                 var signedSignersLookup = new Lookups();
                                 var pendingSignersLookup = new Lookups();
-                                var declinedSignersLookup = new Lookups();
+                                var pendingSignersToCheck = new Lookups();
                                 // If either tracked property is missing on the object, all three
                                 // lookup sets stay empty, and the group contributes neither
                                 // updates nor log entries.
@@ -2045,16 +2038,16 @@ namespace DocuSignVaultApp
                                 {
                                     signedSignersLookup = signedSigners.TypedValue.GetValueAsLookups();
                                     pendingSignersLookup = pendingSigners.TypedValue.GetValueAsLookups();
-                                    declinedSignersLookup = pendingSigners.TypedValue.GetValueAsLookups();
+                                    pendingSignersToCheck = pendingSigners.TypedValue.GetValueAsLookups();
                                 }
                                 var declinedSignersNewLookup = new Lookups();
 
                                 
 
-                                // Loop to go over all added new person lookups in Visual Toolkit flow and check if signer signing record or status updates were created
-                                foreach (MFilesAPI.Lookup signerPendingLookup in declinedSignersLookup)
+                                // Go over the group's Waiting lookups and check whether this fetch has a result for each
+                                foreach (MFilesAPI.Lookup signerPendingLookup in pendingSignersToCheck)
                                 {
-                                    // Check if any signer status updates for Pending (lookup ID == null) 
+                                    // Check whether the group's results hold this signer
                                     if (signerObjectGroup.Value.Any(m => m.ObjId == signerPendingLookup.Item))
                                     {
                                         // Update Signed Signers and Pending Signers properties
@@ -2107,7 +2100,7 @@ namespace DocuSignVaultApp
                                 // Overwritten for each group, so after the loop it holds the
                                 // lookup counts of the last group processed. It feeds the progress
                                 // condition below.
-                                numberOfSignersMarkedForCompletedState = pendingSignersLookup.Count + declinedSignersNewLookup.Count + signedSignersLookup.Count;
+                                lastGroupSignerCount = pendingSignersLookup.Count + declinedSignersNewLookup.Count + signedSignersLookup.Count;
                             }
 
                             // Log lines are keyed by UTC signing time, so added and regular
@@ -2118,8 +2111,7 @@ namespace DocuSignVaultApp
                             // Adding new signer timestamping
                             foreach (var signedItem in allAddedSignersSignedList)
                             {
-                                var timeStamp = signedItem.Timestamp;
-                                DateTime signTime = timeStamp.ToUniversalTime();
+                                DateTime signTime = signedItem.Timestamp.ToUniversalTime();
                                 signingInfoDict.Add(signTime, string.Format("{0} ({1}): {2} UTC {3} {4}\n", signedItem.Name, signedItem.Email, signTime, signedItem.Status, signedItem.Reason));
                             }
 
@@ -2130,8 +2122,7 @@ namespace DocuSignVaultApp
                             // Adding regular signer timestamping
                             foreach (var signedItem in allSignerInfoList)
                             {
-                                var timeStamp = signedItem.Timestamp;
-                                DateTime signTime = timeStamp.ToUniversalTime();
+                                DateTime signTime = signedItem.Timestamp.ToUniversalTime();
                                 signingInfoDict.Add(signTime, string.Format("{0} ({1}): {2} UTC {3} {4}\n", signedItem.Name, signedItem.Email, signTime, signedItem.Status, signedItem.Reason));
                             }
 
@@ -2154,15 +2145,14 @@ namespace DocuSignVaultApp
                             // Signing Progress Property
                             if (Helper.CheckPropertyValue(Configuration.MF_PD_DocuSign_Progress))
                             {
-                                // Check if newly added signers or normal signers signed
-                                if (allAddedSignersSignedList.Count != 0 || numberOfSignersMarkedForCompletedState <= mfDocs.Envelope.Recipients.Signers.Count)
+                                if (allAddedSignersSignedList.Count != 0 || lastGroupSignerCount <= mfDocs.Envelope.Recipients.Signers.Count)
                                 {
                                     // Progress is rewritten when added signers have results, or
                                     // when the last group's counts do not exceed the envelope's
                                     // signer count, as for a group that holds all its signers.
                                     // The value is completed signers over all signers, such as 2/3.
                                     var progressProperty = new PropertyValue();
-                                    progressProperty.PropertyDef = (int)Configuration.MF_PD_DocuSign_Progress;
+                                    progressProperty.PropertyDef = Configuration.MF_PD_DocuSign_Progress.ID;
                                     progressProperty.Value.Value = CountSigningProgress(mfDocs.Envelope);
                                     propertyValues.Add(count++, progressProperty);
                                 }
@@ -2178,9 +2168,8 @@ namespace DocuSignVaultApp
                     int currentWorkflowID = state.Workflow.Value.GetLookupID();
                     WorkflowConfiguration workflowConfig = Configuration.DocuSign_Workflow_Conf.Find(workFlowConf => workFlowConf.MF_WF_DocuSign.ID == currentWorkflowID);
 
-                    int fromSignedWorkflowState = workflowConfig.MF_ST_DocuSign_Signed.ID;
-                    int fromSentForSigningToSignedWorkflowState = workflowConfig.MF_ST_DocuSign_Unsigned.ID;
-                    int unsignedWorkflowState = fromSentForSigningToSignedWorkflowState;
+                    int signedWorkflowState = workflowConfig.MF_ST_DocuSign_Signed.ID;
+                    int unsignedWorkflowState = workflowConfig.MF_ST_DocuSign_Unsigned.ID;
                     int voidedWorkflowState = workflowConfig.MF_ST_DocuSign_Voided.ID;
                     // Declined and Deleted states are optional; when they are unset, those
                     // outcomes fall back to the Unsigned state.
@@ -2197,16 +2186,16 @@ namespace DocuSignVaultApp
                     {
                         switch (mfDocs.Envelope.Status)
                         {
-                            case "completed":
-                                lookup.Item = fromSignedWorkflowState;
+                            case MFDocuSign.StatusCompleted:
+                                lookup.Item = signedWorkflowState;
                                 break;
-                            case "declined":
+                            case MFDocuSign.StatusDeclined:
                                 lookup.Item = declinedWorkflowState;
                                 break;
-                            case "deleted":
+                            case MFDocuSign.StatusDeleted:
                                 lookup.Item = deletedWorkflowState;
                                 break;
-                            case "voided":
+                            case MFDocuSign.StatusVoided:
                                 lookup.Item = voidedWorkflowState;
                                 break;
                             default:
@@ -2248,8 +2237,7 @@ namespace DocuSignVaultApp
                             SortedList<DateTime, string> signingInfoDict = new SortedList<DateTime, string>();
                             foreach (var signedItem in allAddedSignersSignedList)
                             {
-                                var timeStamp = signedItem.Timestamp;
-                                DateTime signTime = timeStamp.ToUniversalTime();
+                                DateTime signTime = signedItem.Timestamp.ToUniversalTime();
                                 signingInfoDict.Add(signTime, string.Format("{0} ({1}): {2} UTC {3} {4}\n", signedItem.Name, signedItem.Email, signTime, signedItem.Status, signedItem.Reason));
                             }
                             foreach (KeyValuePair<DateTime, string> kvp in signingInfoDict)
@@ -2269,7 +2257,7 @@ namespace DocuSignVaultApp
                             if (Helper.CheckPropertyValue(Configuration.MF_PD_DocuSign_Progress))
                             {
                                 var progressProperty = new PropertyValue();
-                                progressProperty.PropertyDef = (int)Configuration.MF_PD_DocuSign_Progress;
+                                progressProperty.PropertyDef = Configuration.MF_PD_DocuSign_Progress.ID;
                                 progressProperty.Value.Value = CountSigningProgress(mfDocs.Envelope);
                                 propertyValues.Add(count++, progressProperty);
                             }
@@ -2280,7 +2268,7 @@ namespace DocuSignVaultApp
 
                 // A single call writes every collected value, so the state change and the envelope
                 // data land in the same version.
-                vault.ObjectPropertyOperations.SetProperties(objVer, propertyValues); // this needs to have requirements checked in workflow!
+                vault.ObjectPropertyOperations.SetProperties(objVer, propertyValues);
                 // Check-in happens only outside a void; during a void, the event handler's own
                 // check-in finishes the version.
                 if (!isVoid)
@@ -2317,7 +2305,7 @@ namespace DocuSignVaultApp
             // attempt itself threw.
             if (vault.ObjectOperations.IsObjectCheckedOut(objectVersionAndProperties.ObjVer.ObjID, false))
             {
-                var started = false;
+                var recovered = false;
 
                 try
                 {
@@ -2325,14 +2313,14 @@ namespace DocuSignVaultApp
                     {
                         ObjVer latestObjVer = vault.ObjectOperations.GetLatestObjVer(objVer.ObjID, true, false);
                         vault.ObjectOperations.UndoCheckout(latestObjVer);
-                        started = true;
+                        recovered = true;
                     }
                 }
                 catch (Exception ex)
                 {
                     SysUtils.ReportErrorToEventLog(String.Format("Document (ID {0} on vault {1}) is currently checked-out to server, recovering process failed.", objectVersionAndProperties.ObjVer.ID, vault.GetGUID()), ex.Message);
                 }
-                if (!started)
+                if (!recovered)
                 {
                     return;
                 }
@@ -2364,10 +2352,10 @@ namespace DocuSignVaultApp
                     // status.
                     if (state != null)
                     {
-                        PropertyValue statusChangedProperty = new PropertyValue();
-                        statusChangedProperty.PropertyDef = Configuration.MF_PD_DocuSign_Status.ID;
-                        statusChangedProperty.Value.Value = state;
-                        propertyValues.Add(count++, statusChangedProperty);
+                        PropertyValue statusProperty = new PropertyValue();
+                        statusProperty.PropertyDef = Configuration.MF_PD_DocuSign_Status.ID;
+                        statusProperty.Value.Value = state;
+                        propertyValues.Add(count++, statusProperty);
                     }
 
                     if (timeStamp != null && timeStamp != "")
@@ -2382,12 +2370,12 @@ namespace DocuSignVaultApp
                         && !string.IsNullOrEmpty(name))
                     {
                         PropertyValue senderProperty = new PropertyValue();
-                        senderProperty.PropertyDef = (int)Configuration.MF_PD_DocuSign_Sender;
+                        senderProperty.PropertyDef = Configuration.MF_PD_DocuSign_Sender.ID;
                         senderProperty.Value.Value = name;
                         propertyValues.Add(count++, senderProperty);
                     }
 
-                    vault.ObjectPropertyOperations.SetProperties(objVer, propertyValues); // this needs to have requirements checked in workflow!
+                    vault.ObjectPropertyOperations.SetProperties(objVer, propertyValues);
                     vault.ObjectOperations.CheckIn(objVer);
                 }
             }
@@ -2550,20 +2538,20 @@ namespace DocuSignVaultApp
 
             foreach (ObjType objectType in PermanentVault.ObjectTypeOperations.GetObjectTypes())
             {
-                // Looks for new had added Document Objects in certain range
-                int range = objectRange.ObjectRange.DocuSign_Object_Search_Range;
+                // Searches this object type's objects with an envelope ID, one ID segment at a time
+                int segmentSize = objectRange.ObjectRange.DocuSign_Object_Search_Range;
                 // Example: with a minimum of 2500, a range of 1000 and a maximum of 5200, segments
-                // 2, 3, 4 and 5 are searched. The loop stops when iterator times range exceeds
+                // 2, 3, 4 and 5 are searched. The loop stops when segmentIndex times segmentSize exceeds
                 // 5200.
-                int iterator = objectRange.ObjectRange.DocuSign_Object_Min_Value / range;
+                int segmentIndex = objectRange.ObjectRange.DocuSign_Object_Min_Value / segmentSize;
                 do
                 {
                     SearchConditions searchConditions = new SearchConditions();
                     searchConditions.Add(-1, SearchConditionsUtility.TextPropertyNotEqual(Configuration.MF_PD_DocuSign_Envelope.ID, ""));
                     searchConditions.Add(-1, SearchConditionsUtility.NotDeleted);
                     searchConditions.Add(-1, SearchConditionsUtility.ObjectTypeID(objectType.ID));
-                    searchConditions.Add(-1, SearchConditionsUtility.ObjectIDSegment(iterator, range));
-                    ObjectSearchResults results = PermanentVault.ObjectSearchOperations.SearchForObjectsByConditionsEx(searchConditions, MFSearchFlags.MFSearchFlagLookInAllVersions | MFSearchFlags.MFSearchFlagReturnLatestVisibleVersion | MFSearchFlags.MFSearchFlagDisableRelevancyRanking, false, range, 120);
+                    searchConditions.Add(-1, SearchConditionsUtility.ObjectIDSegment(segmentIndex, segmentSize));
+                    ObjectSearchResults results = PermanentVault.ObjectSearchOperations.SearchForObjectsByConditionsEx(searchConditions, MFSearchFlags.MFSearchFlagLookInAllVersions | MFSearchFlags.MFSearchFlagReturnLatestVisibleVersion | MFSearchFlags.MFSearchFlagDisableRelevancyRanking, false, segmentSize, 120);
                     // An empty segment triggers a one-result probe for any matching object at or
                     // above the segment's start. If none exists, the rest of this object type is
                     // skipped.
@@ -2574,7 +2562,7 @@ namespace DocuSignVaultApp
                         primaryCondition.Add(-1, SearchConditionsUtility.TextPropertyNotEqual(Configuration.MF_PD_DocuSign_Envelope.ID, ""));
                         primaryCondition.Add(-1, SearchConditionsUtility.NotDeleted);
                         primaryCondition.Add(-1, SearchConditionsUtility.ObjectTypeID(objectType.ID));
-                        primaryCondition.Add(-1, SearchConditionsUtility.MinObjectID(iterator * range));
+                        primaryCondition.Add(-1, SearchConditionsUtility.MinObjectID(segmentIndex * segmentSize));
                         ObjectSearchResults primaryResults = PermanentVault.ObjectSearchOperations.SearchForObjectsByConditionsEx(primaryCondition, MFSearchFlags.MFSearchFlagLookInAllVersions | MFSearchFlags.MFSearchFlagReturnLatestVisibleVersion | MFSearchFlags.MFSearchFlagDisableRelevancyRanking, false, 1, 120);
                         if (primaryResults.Count == 0)
                         {
@@ -2622,9 +2610,9 @@ namespace DocuSignVaultApp
                             }
                         }
                     }
-                    iterator++;
+                    segmentIndex++;
                 }
-                while (iterator * range <= objectRange.ObjectRange.DocuSign_Object_Max_Value);
+                while (segmentIndex * segmentSize <= objectRange.ObjectRange.DocuSign_Object_Max_Value);
             }
 
             // Incomplete results clear isNVSUpdateNeeded and log an error.
@@ -2715,7 +2703,7 @@ namespace DocuSignVaultApp
             string allCC = "";
             if (Helper.CheckPropertyValue(Configuration.AdvancedPropConf.MF_PD_DocuSign_CC))
             {
-                var prop = values.GetProperty((int)Configuration.AdvancedPropConf.MF_PD_DocuSign_CC);
+                var prop = values.GetProperty(Configuration.AdvancedPropConf.MF_PD_DocuSign_CC.ID);
                 if (prop != null && !prop.TypedValue.IsNULL() && !String.IsNullOrWhiteSpace(prop.TypedValue.Value.ToString()))
                 {
                     allCC = prop.TypedValue.Value.ToString();
@@ -2733,7 +2721,7 @@ namespace DocuSignVaultApp
             bool visibility = false;
             if (Helper.CheckPropertyValue(Configuration.AdvancedPropConf.MF_PD_DocuSign_CC_Can_See_Restricted_Documents))
             {
-                var prop = values.GetProperty((int)Configuration.AdvancedPropConf.MF_PD_DocuSign_CC_Can_See_Restricted_Documents);
+                var prop = values.GetProperty(Configuration.AdvancedPropConf.MF_PD_DocuSign_CC_Can_See_Restricted_Documents.ID);
                 if (prop != null && !prop.Value.IsNULL())
                 {
                     visibility = Convert.ToBoolean(prop.TypedValue.Value);
@@ -2778,14 +2766,14 @@ namespace DocuSignVaultApp
                 if (accessCode.HasValue)
                 {
                     PropertyValue accessCodeProperty = new PropertyValue();
-                    accessCodeProperty.PropertyDef = (int)Configuration.AdvancedPropConf.MF_PD_DocuSign_AccessCode;
+                    accessCodeProperty.PropertyDef = Configuration.AdvancedPropConf.MF_PD_DocuSign_AccessCode.ID;
                     accessCodeProperty.Value.Value = accessCode;
                     propertyValues.Add(count++, accessCodeProperty);
                 }
                 if (!string.IsNullOrEmpty(signatureTypePassword))
                 {
                     PropertyValue signatureTypePasswordProperty = new PropertyValue();
-                    signatureTypePasswordProperty.PropertyDef = (int)Configuration.AdvancedPropConf.MF_PD_DocuSign_SignatureTypePassword;
+                    signatureTypePasswordProperty.PropertyDef = Configuration.AdvancedPropConf.MF_PD_DocuSign_SignatureTypePassword.ID;
                     signatureTypePasswordProperty.Value.Value = signatureTypePassword;
                     propertyValues.Add(count++, signatureTypePasswordProperty);
                 }
@@ -2812,7 +2800,7 @@ namespace DocuSignVaultApp
                     }
                 }
 
-                vault.ObjectPropertyOperations.SetProperties(objVersionAndProperties.ObjVer, propertyValues); // this needs to have requirements checked in workflow!
+                vault.ObjectPropertyOperations.SetProperties(objVersionAndProperties.ObjVer, propertyValues);
             }
             catch (Exception e)
             {
@@ -2864,7 +2852,7 @@ namespace DocuSignVaultApp
                     }
 
 
-                    var settingDict = new TrackingInfo()
+                    var trackingInfo = new TrackingInfo()
                     {
                         PendingSignersPropertyID = signerGroup.pendingSignersAlias?.ID ?? -1,
                         SignedSignerPropertyID = signerGroup.signedSignersAlias?.ID ?? -1,
@@ -2873,11 +2861,11 @@ namespace DocuSignVaultApp
 
                     if (trackSigningProcessPropertiesDict.ContainsKey(workflowID))
                     {
-                        trackSigningProcessPropertiesDict[workflowID].Add(signerGroupID, settingDict);
+                        trackSigningProcessPropertiesDict[workflowID].Add(signerGroupID, trackingInfo);
                     }
                     else
                     {
-                        trackSigningProcessPropertiesDict.Add(workflowID, new Dictionary<int, TrackingInfo>() { { signerGroupID, settingDict } });
+                        trackSigningProcessPropertiesDict.Add(workflowID, new Dictionary<int, TrackingInfo>() { { signerGroupID, trackingInfo } });
                     }
 
                     // Groups allowed to see restricted documents are collected per workflow and
@@ -3057,7 +3045,8 @@ namespace DocuSignVaultApp
         /// Get Docusign account info for an email
         /// </summary>
         /// <param name="email">account email</param>
-        /// <param name="userId">accound ID</param>
+        /// <param name="accountId">DocuSign account ID</param>
+        /// <param name="userId">the found DocuSign user's ID</param>
         /// <returns>true if can send</returns>
         private bool UserCanQuickSend(string accountId, string email, ref string userId)
         {
@@ -3115,7 +3104,7 @@ namespace DocuSignVaultApp
             }
         }
 
-        // The integration user needs admin rights for GetList. Only report this to the
+        // The integration user needs admin rights for the users List call. Only report this to the
         // Event Log once an hour at most, so a wholesale permission change can't flood
         // the log with the same message on every send.
         private long integrationUserNotAdminReportedTicks = 0;
@@ -3251,8 +3240,7 @@ namespace DocuSignVaultApp
         /// </summary>
         private string BuildConsentUrl()
         {
-            bool used = false;
-            var azure = GetAzureConfiguration(in used);
+            var azure = GetAzureConfiguration(false);
             return azure.AuthorizationEndpoint + "?response_type=code&scope=" + azure.Scope + "&client_id=" + azure.ClientId + "&redirect_uri=" + azure.RedirectUri;
         }
 
@@ -3283,13 +3271,13 @@ namespace DocuSignVaultApp
 
             try
             {
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 1, Name = "Docusign Default" }, true);
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 2, Name = "DS Electronic" }, true);
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 3, Name = "DS Email" }, true);
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 4, Name = "EU Advanced" }, true);
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 5, Name = "IDnow" }, true);
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 6, Name = "Signer Held EU Qualified" }, true);
-                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = 7, Name = "EU Advanced One Time Password" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.DocuSignDefault, Name = "Docusign Default" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.DSElectronic, Name = "DS Electronic" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.DSEmail, Name = "DS Email" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.EUAdvanced, Name = "EU Advanced" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.IDnow, Name = "IDnow" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.SignerHeldEUQualified, Name = "Signer Held EU Qualified" }, true);
+                PermanentVault.ValueListItemOperations.AddValueListItem(valueList.ID, new MFilesAPI.ValueListItemClass { ID = (int)SignatureType.EUAdvancedOneTimePassword, Name = "EU Advanced One Time Password" }, true);
             }
             catch (Exception)
             {
@@ -3304,9 +3292,9 @@ namespace DocuSignVaultApp
         /// </summary>
         private bool CheckDuplicateOfEnvelopeId(EventHandlerEnvironment env)
         {
-            int nameOfDocuSignEnvelopeId = Configuration.MF_PD_DocuSign_Envelope?.ID ?? -1;
+            int envelopePropertyId = Configuration.MF_PD_DocuSign_Envelope?.ID ?? -1;
             PropertyValue docuSignEnvelopeIdProperty = null;
-            var gotProperty = env.ObjVerEx.Properties.TryGetProperty(nameOfDocuSignEnvelopeId, out docuSignEnvelopeIdProperty);
+            var gotProperty = env.ObjVerEx.Properties.TryGetProperty(envelopePropertyId, out docuSignEnvelopeIdProperty);
             // A missing property or a null value is treated as empty, which ends the check.
             string docuSignEnvelopeId = (gotProperty ? docuSignEnvelopeIdProperty.TypedValue.Value != null ? docuSignEnvelopeIdProperty.TypedValue.Value.ToString() : "" : "");
             if (!gotProperty || docuSignEnvelopeId == "")
@@ -3315,7 +3303,7 @@ namespace DocuSignVaultApp
             }
 
             PropertyValue oldDocuSignEnvelopeIdProperty = null;
-            var gotOldProperty = env.ObjVerEx.PreviousVersion?.Properties.TryGetProperty(nameOfDocuSignEnvelopeId, out oldDocuSignEnvelopeIdProperty) == true;
+            var gotOldProperty = env.ObjVerEx.PreviousVersion?.Properties.TryGetProperty(envelopePropertyId, out oldDocuSignEnvelopeIdProperty) == true;
             string oldDocuSignEnvelopeId = (gotOldProperty ? oldDocuSignEnvelopeIdProperty.TypedValue.Value != null ? oldDocuSignEnvelopeIdProperty.TypedValue.Value.ToString() : "" : "");
             if (docuSignEnvelopeId == oldDocuSignEnvelopeId)
             {
@@ -3328,7 +3316,7 @@ namespace DocuSignVaultApp
             {
                 ConditionType = MFConditionType.MFConditionTypeEqual
             };
-            sc.Expression.SetPropertyValueExpression(nameOfDocuSignEnvelopeId, MFParentChildBehavior.MFParentChildBehaviorNone, null);
+            sc.Expression.SetPropertyValueExpression(envelopePropertyId, MFParentChildBehavior.MFParentChildBehaviorNone, null);
             sc.TypedValue.SetValue(MFDataType.MFDatatypeText, docuSignEnvelopeId);
             return env.Vault.ObjectSearchOperations.SearchForObjectsByCondition(sc, false).ObjectVersions.ToObjVerExs(env.Vault)
                     .Any(obj => obj.ObjVer.ObjID.ID != env.ObjVer.ObjID.ID);
@@ -3468,7 +3456,8 @@ namespace DocuSignVaultApp
         public void BroadcastConfigurationChange(IBroadcastProcessingJob<BroadcastDirective> job)
         {
             Helper.ReportInfoToEventLog("Received configuration update task message from another server. Reloading the configuration.");
-            // Reload configuration if not yet loaded.
+            // The freshly loaded configuration is a new object, so this comparison by reference
+            // reloads on every broadcast.
             if (this.Configuration != this.LoadConfiguration(this.PermanentVault, true))
             {
                 // The freshly loaded configuration replaces the current one. Tokens are reset when
