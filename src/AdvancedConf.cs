@@ -93,7 +93,7 @@ namespace DocuSignVaultApp
         public int DocuSign_Envelope_Expire_After_days { get; set; } = 120;
 
         /// <summary>
-        /// A warning at or after the expiry is sent as 0, which means no warning.
+        /// On a workflow send, a warning at or after the expiry is sent as 0, which means no warning.
         /// </summary>
         [DataMember]
         [JsonConfEditor(Label = "Expiration Warning (days before)", DefaultValue = 3, HelpText = "The number of days before the expiration when the signers are warned.")]

@@ -21,12 +21,12 @@ namespace DocuSignVaultApp
         {
             // The demo flag is sent as the string form of the setting, and it is read from the
             // current configuration on every call.
-            var parms = new List<KeyValuePair<string, string>>
+            var parameters = new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>("userId", userId),
                 new KeyValuePair<string, string>("isDemo", vaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Use_Demo_Environment.ToString())
             };
-            return MFAzureBridge.CallAzureFunction<DocuSignTokens>(in vaultApp, "GetToken", parms);
+            return MFAzureBridge.CallAzureFunction<DocuSignTokens>(in vaultApp, "GetToken", parameters);
         }
 
         public enum UserLookupFailure
@@ -71,27 +71,27 @@ namespace DocuSignVaultApp
 
         public static string UserReadableErrorMessage(in string message)
         {
-            var temp = message;
+            var readableMessage = message;
             // The checks are case-sensitive and the first match wins. For example, text containing
             // both consent_required and user_not_found gives the login message. Text matching none
             // of the checks is returned unchanged, and a null message throws.
             if (message.Contains("consent_required"))
             {
-                temp = "Authorization by login required.";
+                readableMessage = "Authorization by login required.";
             }
             else if (message.Contains("invalid_request") && message.Contains("GetToken"))
             {
-                temp = "Syntax error in DocuSign User ID.";
+                readableMessage = "Syntax error in DocuSign User ID.";
             }
             else if (message.Contains("user_not_found"))
             {
-                temp = "Incorrect DocuSign User ID.\r\nCheck the spelling and authenticate again.\r\nNote that demo and production sites use different user id.";
+                readableMessage = "Incorrect DocuSign User ID.\r\nCheck the spelling and authenticate again.\r\nNote that demo and production sites use different user id.";
             }
             else if (message.Contains("'userId' parameter missing"))
             {
-                temp = "Empty DocuSign User ID.";
+                readableMessage = "Empty DocuSign User ID.";
             }
-            return temp;
+            return readableMessage;
         }
     }
 }

@@ -229,8 +229,8 @@ namespace DocuSignVaultApp
                 // fails this check.
                 if (!IsUsable(requestedTokens, userId, MinimumValiditySeconds))
                 {
-                    // If the response fails user binding, keep still-usable cached
-                    // integration tokens; otherwise return the failure to the caller.
+                    // If the new response is unusable, keep still-usable cached tokens;
+                    // otherwise return the failure to the caller.
                     return IsUsable(currentTokens, userId, MinimumValiditySeconds)
                         ? currentTokens
                         : requestedTokens;

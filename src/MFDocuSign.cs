@@ -54,14 +54,14 @@ namespace DocuSignVaultApp
             }
 
             DocuSignClient client = GetClient();
-            string WorkflowId = "";
+            string identityVerificationWorkflowId = "";
             if (verifySignerID)
             {
                 try
                 {
                     AccountsApi accountApi = new AccountsApi(client);
                     AccountIdentityVerificationResponse accountIdentityVerificationResponse = accountApi.GetAccountIdentityVerification(VaultApp.GetAccount().AccountId);
-                    WorkflowId = accountIdentityVerificationResponse.IdentityVerification[0].WorkflowId;
+                    identityVerificationWorkflowId = accountIdentityVerificationResponse.IdentityVerification[0].WorkflowId;
                 }
                 catch (Exception ex)
                 {
@@ -75,7 +75,7 @@ namespace DocuSignVaultApp
             envDef.EmailSubject = message;
             envDef.EmailBlurb = bodyMessage;
             AdvancedConf advancedConf = VaultApp.CurrentConfiguration().AdvancedConf;
-            String useNot = advancedConf.DocuSign_Default_Use_Account_Default_Notifications.ToString();
+            String useAccountDefaultNotifications = advancedConf.DocuSign_Default_Use_Account_Default_Notifications.ToString();
             String expEn = advancedConf.DocuSign_Default_Envelope_Expire_Enabled.ToString();
             System.Int32 expAfter = advancedConf.DocuSign_Envelope_Expire_After_days;
             System.Int32 expWarn = advancedConf.DocuSign_Envelope_Expire_Warning_days;
@@ -87,12 +87,12 @@ namespace DocuSignVaultApp
             String remAfter_s = advancedConf.DocuSign_Envelope_Reminder_After_days.ToString();
             String remFreq_s = advancedConf.DocuSign_Envelope_Reminder_Frequency_days.ToString();
             Reminders Rem = new Reminders(remAfter_s, remEn, remFreq_s);
-            envDef.Notification = new Notification(Exp, Rem, useNot);
+            envDef.Notification = new Notification(Exp, Rem, useAccountDefaultNotifications);
 
 
             envDef.Documents = mfDocs.ToDocuSignDocuments();
             envDef.Recipients = new Recipients();
-            envDef.Recipients.Signers = mfSigners.ToDocuSignSigners(mfDocs.GetDocumentTags(), restrictedDocIDsList, allowedSignerGroupPropertyIDs, WorkflowId);
+            envDef.Recipients.Signers = mfSigners.ToDocuSignSigners(mfDocs.GetDocumentTags(), restrictedDocIDsList, allowedSignerGroupPropertyIDs, identityVerificationWorkflowId);
             if (envDef.Recipients.Signers.Count == 0)
             {
                 throw new InformationalException("No signers for document. Signing via Workflow requires one or more signers in document properties.");
@@ -140,9 +140,9 @@ namespace DocuSignVaultApp
             bool sendWarning = false;
             int counter = 0;
             var groupSize = WarnLimit;
-            foreach (var envelopeIdsGroup in envelopeObjectDict.Keys.GroupBy(x => (int)(counter++ / groupSize)).Select(g => g.ToList()).ToList()) // groups of the envelope ids by groupSize
+            foreach (var envelopeIdsGroup in envelopeObjectDict.Keys.GroupBy(x => counter++ / groupSize).Select(g => g.ToList()).ToList()) // groups of the envelope ids by groupSize
             {
-                bool successfulAPiState = true;
+                bool apiCallSucceeded = true;
                 EnvelopesApi.ListStatusChangesOptions options = new EnvelopesApi.ListStatusChangesOptions();
                 options.envelopeIds = String.Join(";", envelopeIdsGroup.ToArray());
                 options.include = "recipients";
@@ -157,22 +157,22 @@ namespace DocuSignVaultApp
                 }
                 catch (DocuSign.eSign.Client.ApiException exception)
                 {
-                    successfulAPiState = false;
+                    apiCallSucceeded = false;
 
                     SysUtils.ReportErrorToEventLog(String.Format("Failed to execute DocuSign API query.\n{0}:{1}", exception.ErrorCode, exception.Message));
                 }
                 catch (Exception ex)
                 {
-                    successfulAPiState = false;
+                    apiCallSucceeded = false;
 
                     SysUtils.ReportErrorToEventLog("Failed to execute DocuSign API query.\n" + ex.Message);
                 }
 
-                // Query existing documents to check if deleted from the server.
+                // Envelope IDs of the group that the status response did not return are marked removed.
                 if (envelopesInformationApiResponse != null && (envelopesInformationApiResponse.Data.Envelopes != null))
                     itemsToFinalize.AddRange(GetItemsToRemove(envelopeIdsGroup, envelopesInformationApiResponse.Data.Envelopes));
 
-                if (successfulAPiState)
+                if (apiCallSucceeded)
                 {
                 //extract headers from api response
                 envelopesInformationApiResponse.Headers.TryGetValue("X-RateLimit-Limit", out limit);
@@ -294,10 +294,10 @@ namespace DocuSignVaultApp
         }
         private bool SignerSigningStatus(Recipients recipients, ObjectVersionAndProperties objectVersionAndProperties, int[] sentForSigningStates)
         {
-            bool valid = false;
+            bool anySignerFinished = false;
             List<int> allSignersJustSignedForThisDocument = new List<int>();
             bool allSignersSigningComplete = false;
-            int workflowStateId = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetWorkflowState(objectVersionAndProperties.ObjVer).Workflow.Value.GetLookupID();
+            int workflowId = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetWorkflowState(objectVersionAndProperties.ObjVer).Workflow.Value.GetLookupID();
 
             var docuSignWorkflowStatePropertyValue = MFiles.VAF.Common.PropertyValuesExtensionMethods.GetProperty(objectVersionAndProperties.Properties, (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState);
             int currentStateID = -1;
@@ -307,15 +307,15 @@ namespace DocuSignVaultApp
             }
 
             //Skip if the workflow isn't tracked and the current state is a sent for signing state.
-            if (!VaultApp.trackSigningProcessPropertiesDict.ContainsKey(workflowStateId) && sentForSigningStates.Contains(currentStateID))
+            if (!VaultApp.trackSigningProcessPropertiesDict.ContainsKey(workflowId) && sentForSigningStates.Contains(currentStateID))
             {
                 return false;
             }
 
             //Resolve all the new sequence signer lookups
-            if (VaultApp.trackSigningProcessPropertiesDict.ContainsKey(workflowStateId))
+            if (VaultApp.trackSigningProcessPropertiesDict.ContainsKey(workflowId))
             {
-                foreach (var keyValuePair in VaultApp.trackSigningProcessPropertiesDict[workflowStateId])
+                foreach (var keyValuePair in VaultApp.trackSigningProcessPropertiesDict[workflowId])
                 {
                     if (keyValuePair.Value.PendingSignersPropertyID == -1)
                     {
@@ -395,7 +395,7 @@ namespace DocuSignVaultApp
                             {
                                 //Decide if signature needs to be processed, signatures are possible external to MF.
                                 //First timestamp check belongs to a specific signer.
-                                DateTime lastModifiedTimestamp = (DateTime)objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, (int)VaultApp.CurrentConfiguration().MF_PD_DocuSign_LatestChange).TypedValue.Value;
+                                DateTime lastModifiedTimestamp = (DateTime)objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, VaultApp.CurrentConfiguration().MF_PD_DocuSign_LatestChange.ID).TypedValue.Value;
                                 DateTime signerSignedTimestamp = DateTime.Parse(timestamp, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal); //Parse as universal. changes time correctly for the timezone. Makes for better comparison below.
                                 signerSignedTimestamp = signerSignedTimestamp.AddMilliseconds(-signerSignedTimestamp.Millisecond); //Remove milliseconds from the signer completed timestamp
                                 if (signerSignedTimestamp <= lastModifiedTimestamp)
@@ -426,11 +426,11 @@ namespace DocuSignVaultApp
                             }
                         }
 
-                        valid = true;
+                        anySignerFinished = true;
                     }
                 }
             }
-            return valid;
+            return anySignerFinished;
         }
         /// <summary>
         /// Creates a new DocuSign envelope and returns the DocuSign sender view URL
@@ -444,7 +444,7 @@ namespace DocuSignVaultApp
             EnvelopeDefinition envDef = new EnvelopeDefinition();
             envDef.EmailSubject = subject;
             envDef.EmailBlurb = message;
-            String useNot = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Default_Use_Account_Default_Notifications.ToString();
+            String useAccountDefaultNotifications = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Default_Use_Account_Default_Notifications.ToString();
             String expEn = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Default_Envelope_Expire_Enabled.ToString();
             String expAfter = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Envelope_Expire_After_days.ToString();
             String expWarn = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Envelope_Expire_Warning_days.ToString();
@@ -453,7 +453,7 @@ namespace DocuSignVaultApp
             String remAfter = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Envelope_Reminder_After_days.ToString();
             String remFreq = VaultApp.CurrentConfiguration().AdvancedConf.DocuSign_Envelope_Reminder_Frequency_days.ToString();
             Reminders Rem = new Reminders(remAfter, remEn, remFreq);
-            envDef.Notification = new Notification(Exp, Rem, useNot);
+            envDef.Notification = new Notification(Exp, Rem, useAccountDefaultNotifications);
 
 
             ReturnUrlRequest viewOptions = new ReturnUrlRequest
@@ -503,10 +503,10 @@ namespace DocuSignVaultApp
                     return false;
 
                 // Check if status change has been reflected in MF
-                if (!objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperties(objectVersionAndProperties.ObjVer).Exists((int)configuration.MF_PD_DocuSign_Status))
+                if (!objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperties(objectVersionAndProperties.ObjVer).Exists(configuration.MF_PD_DocuSign_Status.ID))
                     return true;
 
-                var docuSignStatus = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, (int)configuration.MF_PD_DocuSign_Status);
+                var docuSignStatus = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, configuration.MF_PD_DocuSign_Status.ID);
                 if (docuSignStatus == null || docuSignStatus.Value.IsNULL() || docuSignStatus.Value.DisplayValue == "")
                     return true;
 
@@ -514,7 +514,7 @@ namespace DocuSignVaultApp
                     return true;
 
                 // Check individual signers if none have changed states
-                DateTime lastModifiedTimestamp = DateTime.Parse(objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, (int)configuration.MF_PD_DocuSign_LatestChange).TypedValue.Value.ToString());
+                DateTime lastModifiedTimestamp = DateTime.Parse(objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, configuration.MF_PD_DocuSign_LatestChange.ID).TypedValue.Value.ToString());
                 foreach (Signer signer in envelope.Recipients.Signers)
                 {
                     if (Completed(signer.Status) || Failed(signer.Status))
@@ -538,7 +538,7 @@ namespace DocuSignVaultApp
         }
 
         /// <summary>
-        /// Check from VV.ID if: envelope must be changed in envelope status or some recipient has signed or declined the signing.
+        /// For quick-sent objects (outside the configured DocuSign workflows): true if the envelope is final, or was sent while the status is empty or created.
         /// </summary>
         /// <returns>True if the envelope must be updated to M-Files</returns>
         private bool CheckAdHocChanges(ObjectVersionAndProperties objectVersionAndProperties, Envelope envelope, Configuration configuration, int[] docuSignWorkflows)
@@ -547,7 +547,7 @@ namespace DocuSignVaultApp
             {
                 var currentWorkflowID = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetWorkflowState(objectVersionAndProperties.ObjVer).Workflow.Value.GetLookupID();
 
-                //Check if the workflow is the SendAndSign workflow.
+                //Only for objects outside the configured DocuSign workflows (quick send and sign).
                 if (!docuSignWorkflows.Contains(currentWorkflowID))
                 {
                     // Check if API cannot be used to change the status anymore
@@ -555,7 +555,7 @@ namespace DocuSignVaultApp
                         return true;
 
                     // Check if status change has been reflected in MF
-                    var docuSignStatus = MFiles.VAF.Common.PropertyValuesExtensionMethods.GetProperty(objectVersionAndProperties.Properties, (int)configuration.MF_PD_DocuSign_Status);
+                    var docuSignStatus = MFiles.VAF.Common.PropertyValuesExtensionMethods.GetProperty(objectVersionAndProperties.Properties, configuration.MF_PD_DocuSign_Status.ID);
                     if (docuSignStatus == null || docuSignStatus.Value.IsNULL() || docuSignStatus.Value.DisplayValue == "" || docuSignStatus.Value.DisplayValue == StatusCreated )
                     {
                         if (SentStates(envelope.Status))
@@ -576,7 +576,7 @@ namespace DocuSignVaultApp
             return false;
         }
 
-        // Query existing documents to check if deleted from the server.
+        // The envelope IDs of the group that the status response did not return.
         static List<string> GetItemsToRemove(List<string> envelopeIdsGroup, List<Envelope> envelopes)
         {
             List<string> result = new List<string>();

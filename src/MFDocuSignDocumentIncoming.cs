@@ -20,7 +20,7 @@ namespace DocuSignVaultApp
             }
 
             // Download the document to the temp directory
-            using (var stream = (MemoryStream)envelopesApi.GetDocument(accountId, envelope.EnvelopeId, document.DocumentId))
+            using (var stream = envelopesApi.GetDocument(accountId, envelope.EnvelopeId, document.DocumentId))
             {
                 using (var fileStream = new FileStream(this.FilePath, FileMode.Create))
                 {

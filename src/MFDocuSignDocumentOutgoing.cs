@@ -41,13 +41,12 @@ namespace DocuSignVaultApp
             // on disk at that point.
             var bytes = File.ReadAllBytes(this.FilePath);
             // Create a DocuSign document object from the downloaded file
-            var signatureDoc = new Document
+            return new Document
             {
                 DocumentBase64 = Convert.ToBase64String(bytes),
                 Name = this.Name,
                 DocumentId = this.FileID.ToString()
             };
-			return signatureDoc;
         }
 	}
 }

@@ -37,12 +37,12 @@ namespace DocuSignVaultApp
             DateSigned = new List<string>();
 
             // Placeholders found
-            List<TextFragment> allPlaceholders = new List<TextFragment>();
+            List<TextFragment> hardCodedPlaceholders = new List<TextFragment>();
             List<TextFragment> dynamicSignaturePlaceholders = new List<TextFragment>();
             List<TextFragment> dynamicDatePlaceholders = new List<TextFragment>();
             List<TextFragment> dynamicInitialsPlaceholders = new List<TextFragment>();
 
-            List<TextFragment> hardCodedPlaceholders = new List<TextFragment>();
+            List<TextFragment> allPlaceholders = new List<TextFragment>();
 
             // Text absorber for <#D.[1-9]#> placeholders and the no-tagging marker <#DN0#>
             TextFragmentAbsorber hardCodedPlaceholderAbsorber = new TextFragmentAbsorber(@"<#D(.[1-9]|N0)#>");
@@ -59,7 +59,7 @@ namespace DocuSignVaultApp
                     pdfDocument.Pages[i].Accept(hardCodedPlaceholderAbsorber);
                     foreach (TextFragment fragment in hardCodedPlaceholderAbsorber.TextFragments)
                     {
-                        allPlaceholders.Add(fragment);
+                        hardCodedPlaceholders.Add(fragment);
                     }
                 }
                 else
@@ -72,7 +72,7 @@ namespace DocuSignVaultApp
                 }
             }
 
-            foreach (TextFragment placeholder in allPlaceholders)
+            foreach (TextFragment placeholder in hardCodedPlaceholders)
             {
                 if (MFTags.MatchSignaturePlaceholder(placeholder.Text) && !Signatures.Exists(i => i == placeholder.Text))
                     Signatures.Add(placeholder.Text);
@@ -208,7 +208,7 @@ namespace DocuSignVaultApp
                     pdfDocument.Pages[i].Accept(textAbsorber);
                     foreach (TextFragment fragment in textAbsorber.TextFragments)
                     {
-                        hardCodedPlaceholders.Add(fragment);
+                        allPlaceholders.Add(fragment);
                     }
                 }
                 else
@@ -223,7 +223,7 @@ namespace DocuSignVaultApp
 
             // Build list of non-matching placeholders
             List<string> nonMatchingPlaceholders = new List<string>();
-            foreach (TextFragment fragment in hardCodedPlaceholders)
+            foreach (TextFragment fragment in allPlaceholders)
             {
                 if (!MFTags.MatchSignaturePlaceholder(fragment.Text) &&
                     !MFTags.MatchInitialsPlaceholder(fragment.Text) &&
@@ -348,19 +348,19 @@ namespace DocuSignVaultApp
             }
 
             // Initials placeholders
-            bool sigInitialsStandard = true;
-            bool sigInitialsDynamic = true;
+            bool initialsStandard = true;
+            bool initialsDynamic = true;
 
             for (int i = 0; i < Initials.Count; i++)
             {
                 if (!MFTags.MatchInitialsPlaceholder(Initials[i]))
-                    sigInitialsStandard = false;
+                    initialsStandard = false;
 
                 if (!MFTags.MatchDynamicInitialsPlaceholder(Initials[i]))
-                    sigInitialsDynamic = false;
+                    initialsDynamic = false;
             }
 
-            if (sigInitialsStandard)
+            if (initialsStandard)
             {
                 for (int i = 0; i < Initials.Count; i++)
                 {
@@ -368,7 +368,7 @@ namespace DocuSignVaultApp
                         valid = false;
                 }
             }
-            else if (sigInitialsDynamic)
+            else if (initialsDynamic)
             {
                 for (int i = 0; i < Initials.Count; i++)
                 {
@@ -382,19 +382,19 @@ namespace DocuSignVaultApp
             }
 
             // Date placeholders
-            bool sigDateStandard = true;
-            bool sigDateDynamic = true;
+            bool dateStandard = true;
+            bool dateDynamic = true;
 
             for (int i = 0; i < DateSigned.Count; i++)
             {
                 if (!MFTags.MatchDateSignedPlaceholder(DateSigned[i]))
-                    sigDateStandard = false;
+                    dateStandard = false;
 
                 if (!MFTags.MatchDynamicDateSignedPlaceholder(DateSigned[i]))
-                    sigDateDynamic = false;
+                    dateDynamic = false;
             }
 
-            if (sigDateStandard)
+            if (dateStandard)
             {
                 for (int i = 0; i < DateSigned.Count; i++)
                 {
@@ -402,7 +402,7 @@ namespace DocuSignVaultApp
                         valid = false;
                 }
             }
-            else if (sigDateDynamic)
+            else if (dateDynamic)
             {
                 for (int i = 0; i < DateSigned.Count; i++)
                 {

@@ -56,7 +56,7 @@ namespace DocuSignVaultApp
             public RecipientAuthentication RecipientAuth { get; protected set; }
             public SignatureType SignatureType { get; protected set; }
 
-            public MFDocuSignSigner(MFilesAPI.PropertyValue name, MFilesAPI.PropertyValue email, MFilesAPI.PropertyValue phone, RecipientAuthentication recipientAuth, SignatureType signatureType, Int32 routingOrder, string dynamicPlaceholder, int? accessCode, string signatureTypePassword, int additionalSignerPropertyID, int signerObjectID)
+            public MFDocuSignSigner(MFilesAPI.PropertyValue name, MFilesAPI.PropertyValue email, MFilesAPI.PropertyValue phone, RecipientAuthentication recipientAuth, SignatureType signatureType, Int32 routingOrder, string dynamicPlaceholder, int? accessCode, string signatureTypePassword, int signerGroupPropertyID, int signerObjectID)
             {
                 Name = name.TypedValue.GetValueAsUnlocalizedText();
                 Email = email.TypedValue.GetValueAsUnlocalizedText();
@@ -73,7 +73,7 @@ namespace DocuSignVaultApp
                 DynamicPlaceholder = dynamicPlaceholder;
                 AccessCode = accessCode;
                 SignatureTypePassword = signatureType == SignatureType.EUAdvancedOneTimePassword ? signatureTypePassword : null;
-                SignerGroupPropID = additionalSignerPropertyID;
+                SignerGroupPropID = signerGroupPropertyID;
                 this.signerObjectID = signerObjectID;
 
             }
@@ -134,33 +134,33 @@ namespace DocuSignVaultApp
                 if(SignatureType == SignatureType.DSEmail)
                 {
                     signer.RecipientSignatureProviders = new List<RecipientSignatureProvider>();
-                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, "ds_email"));
+                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, MFDocuSign.DsEmailProviderName));
                 }
                 else if (SignatureType == SignatureType.DSElectronic)
                 {
                     signer.RecipientSignatureProviders = new List<RecipientSignatureProvider>();
-                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, "UniversalSignaturePen_ImageOnly"));
+                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, MFDocuSign.DsElectronicProviderName));
                 }
                 else if (SignatureType == SignatureType.EUAdvanced || SignatureType == SignatureType.EUAdvancedOneTimePassword)
                 {
                     signer.RecipientSignatureProviders = new List<RecipientSignatureProvider>();
                     // For EU Advanced the signer's phone number is passed in the provider options,
-                    // which is why the constructor also reads the phone for this type.
-                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, "UniversalSignaturePen_OpenTrust_Hash_TSP",null, 
+                    // which is why the constructor also reads the phone for EU Advanced.
+                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, MFDocuSign.EuAdvancedProviderName,null, 
                         new RecipientSignatureProviderOptions(null, null, SignatureTypePassword, null, null, null, PhoneNumber,null)));
                 }
                 else if(SignatureType == SignatureType.IDnow)
                 {
                     signer.RecipientSignatureProviders = new List<RecipientSignatureProvider>();
-                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, "DocuSign_EU_Qualified_IDnow_TSP"));
+                    signer.RecipientSignatureProviders.Add(new RecipientSignatureProvider(null, null, MFDocuSign.IdNowProviderName));
                     }
                
                 // Custom fields are positional: first the signer's value-list object ID, then the
                 // signer group property ID, and anything reading them back depends on this order.
-                List<string> list = new List<string>();
-                list.Add(signerObjectID.ToString());
-                list.Add(SignerGroupPropID.ToString());
-                signer.CustomFields = list;
+                List<string> customFields = new List<string>();
+                customFields.Add(signerObjectID.ToString());
+                customFields.Add(SignerGroupPropID.ToString());
+                signer.CustomFields = customFields;
 
                 // Identity verification is attached only when a workflow ID is given; null or
                 // empty skips it.
@@ -277,8 +277,8 @@ namespace DocuSignVaultApp
         /// Fills out the Signers structure with all signers base on Signers Name, Email and RoutingOrder objects
         /// </summary>
         /// <param name="vault">Vault object for constructing the transaction in the server</param>
-        /// <param name="MSLUSigners">Signers Lookups object</param>
-        public void AddSigners(MFilesAPI.Vault vault, MFilesAPI.PropertyValue MSLUSigners, RecipientAuthentication recipientAuth, SignatureType signatureType, VaultApplication.SignerPropId propertiesIDOfSigner, int routingOrder, bool ignoreRoutingOrder, int? accessCode, string signatureTypePassword, string propertyName, int additionalSignerPropertyID)
+        /// <param name="signersLookupProperty">Signers Lookups object</param>
+        public void AddSigners(MFilesAPI.Vault vault, MFilesAPI.PropertyValue signersLookupProperty, RecipientAuthentication recipientAuth, SignatureType signatureType, VaultApplication.SignerPropId propertiesIDOfSigner, int routingOrder, bool ignoreRoutingOrder, int? accessCode, string signatureTypePassword, string propertyName, int signerGroupPropertyID)
         {
 
             // Each alias is a property ID, and -1 is treated as unresolved: a missing name or
@@ -305,11 +305,11 @@ namespace DocuSignVaultApp
                 }
             }
 
-            //now begin to construct our transaction
+            //Collect the signer objects' ObjVers
             MFilesAPI.ObjVers objectsToSign = new MFilesAPI.ObjVers();
             // Each lookup's type, item and version form an ObjVer so all signer objects can be
             // loaded in one batch call; Add with index -1 appends.
-            foreach (MFilesAPI.Lookup lookup in MSLUSigners.TypedValue.GetValueAsLookups())
+            foreach (MFilesAPI.Lookup lookup in signersLookupProperty.TypedValue.GetValueAsLookups())
             {
                 MFilesAPI.ObjVer objVerSigners = new MFilesAPI.ObjVer();
                 objVerSigners.Type = lookup.ObjectType;
@@ -389,18 +389,18 @@ namespace DocuSignVaultApp
                 signerNumber++;
                 var dynamicPlaceholder = propertyName + "." + signerNumber.ToString();
                 //This is the ID of the objects in the Value List
-                var voObjectID = objectVersionProperties.ObjVer.ID;
+                var signerObjectID = objectVersionProperties.ObjVer.ID;
                 // Every signer from one call gets the same routing order, routingOrder + 1:
                 // routingOrder 0 gives all of them "1", and routingOrder 2 gives "3". Ignoring
                 // routing order puts them at 1, alongside any other group whose order is 1.
                 if (!ignoreRoutingOrder)
                 {
-                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, routingOrder + 1, dynamicPlaceholder, accessCode, signatureTypePassword, additionalSignerPropertyID, voObjectID));
+                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, routingOrder + 1, dynamicPlaceholder, accessCode, signatureTypePassword, signerGroupPropertyID, signerObjectID));
                 }
                 else
                 {
                     //if Ignore Routing Order is ticked, we set all signers routing order to 1 (which means all are same order)
-                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, 1, dynamicPlaceholder, accessCode, signatureTypePassword, additionalSignerPropertyID, voObjectID));
+                    Signers.Add(new MFDocuSignSigner(nameProp, emailProp, phoneProp, recipientAuth, signatureType, 1, dynamicPlaceholder, accessCode, signatureTypePassword, signerGroupPropertyID, signerObjectID));
                 }
 
                 // Markers are registered in the same order as signers are appended, so a marker's
@@ -428,17 +428,17 @@ namespace DocuSignVaultApp
             // A document needs as many signers as the largest of its initials, signature and date
             // marker counts; e.g. one with 3 signature markers and 1 date marker needs 3, so with
             // 2 signers its name is listed and the send stops.
-            var minimumNumberSignersRequired = docTags
+            var documentsLackingSigners = docTags
                                                 .Select(t => new { Name = t.DocumentName, MaxCount = Math.Max(t.Initials.Count, Math.Max(t.Signatures.Count, t.DateSigned.Count)) })
                                                 .Where(t => t.MaxCount > Signers.Count)
                                                 .ToList();
 
-            if (minimumNumberSignersRequired.Any())
+            if (documentsLackingSigners.Any())
             {
                 // Aggregate joins the names with ", "; it is reached only when the list is
                 // non-empty, so it never sees an empty sequence.
                 throw new InformationalException("The metadata of the object does not contain enough signers for the following documents: " +
-                                                 minimumNumberSignersRequired.Select(t => t.Name).Aggregate((current, next) => current + ", " + next));
+                                                 documentsLackingSigners.Select(t => t.Name).Aggregate((current, next) => current + ", " + next));
             }
 
             var list = new List<DocuSign.eSign.Model.Signer>();
@@ -452,7 +452,7 @@ namespace DocuSignVaultApp
         }
 
         /// <summary>
-        /// Checks if all signers have name and email
+        /// True when at least one signer has been added
         /// </summary>
         public bool IsValid()
         {

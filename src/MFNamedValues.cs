@@ -29,7 +29,7 @@ namespace DocuSignVaultApp
         public string NameSpace { get; private set; }
         public string Key { get; private set; }
 
-        NamedValues NValues { get; set; }
+        NamedValues StoredValues { get; set; }
 
         public MFNamedValues(MFNamedValueType type, string nameSpace, string key)
         {
@@ -37,27 +37,27 @@ namespace DocuSignVaultApp
             NameSpace = nameSpace;
             Key = key;
 
-            NValues = null;
+            StoredValues = null;
         }
 
         public T Load<T>(Vault vault) where T : new()
         {
-            NValues = vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
-            if (NValues.GetValueOrEmpty(Key) == "")
+            StoredValues = vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
+            if (StoredValues.GetValueOrEmpty(Key) == "")
             {
                 Save(vault, new T());
-                NValues = vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
+                StoredValues = vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
             }
-            return JsonConvert.DeserializeObject<T>(NValues.GetValueOrEmpty(Key));
+            return JsonConvert.DeserializeObject<T>(StoredValues.GetValueOrEmpty(Key));
         }
 
-        public void Save<T>(Vault vault, T t)
+        public void Save<T>(Vault vault, T value)
         {
             try
             {
-                NValues = NValues ?? vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
-                NValues[Key] = JsonConvert.SerializeObject(t, Formatting.Indented);
-                vault.NamedValueStorageOperations.SetNamedValues(Type, NameSpace, NValues);
+                StoredValues = StoredValues ?? vault.NamedValueStorageOperations.GetNamedValues(Type, NameSpace);
+                StoredValues[Key] = JsonConvert.SerializeObject(value, Formatting.Indented);
+                vault.NamedValueStorageOperations.SetNamedValues(Type, NameSpace, StoredValues);
             }
             catch (Exception e)
             {

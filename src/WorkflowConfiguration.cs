@@ -124,7 +124,7 @@ namespace DocuSignVaultApp
 					"{label:\"Phone Call\", value:\"4\"}," +
 					"{label:\"Knowledge-Based\", value:\"5\"}" +
 					"]}", HelpText = "The authentication method that this signer group must use to get access to the document in DocuSign. For information on the signer authentication methods, refer to DocuSign documentation.")]
-				public int recipientAuthenticationType { get; set; } = 1;
+				public int recipientAuthenticationType { get; set; } = (int)RecipientAuthentication.Email;
 
 				[DataMember]
 				[JsonConfEditor(Label = "Signature Type", TypeEditor = "options", DefaultValue = 1, Options = "{selectOptions:[" +
@@ -134,7 +134,7 @@ namespace DocuSignVaultApp
 					"{label:\"EU Advanced\", value:\"4\"}," +
 					"{label:\"IDnow\", value:\"5\"}," +
 					"]}", HelpText = "The signature type that this signer group must use to sign the document. It specifies the level of signer identity verification and security. For more information on the signature types, refer to DocuSign documentation.")]
-				public int signatureType { get; set; } = 1;
+				public int signatureType { get; set; } = (int)SignatureType.DocuSignDefault;
 			}
 
 		}
