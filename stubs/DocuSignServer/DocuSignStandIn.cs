@@ -61,7 +61,7 @@ namespace DocuSignServer
 			public List<string> History = new List<string>();
 		}
 
-		static readonly JsonSerializerSettings json = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
+		static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
 		readonly object gate = new object();
 		readonly Dictionary<string, Stored> envelopes = new Dictionary<string, Stored>();
 		readonly Dictionary<string, (string UserId, DateTime Expires)> tokens = new Dictionary<string, (string, DateTime)>();
@@ -166,7 +166,7 @@ namespace DocuSignServer
 				status = 400;
 				body = Error("INVALID_REQUEST_BODY", ex.Message).Body;
 			}
-			var bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body as string ?? JsonConvert.SerializeObject(body, json));
+			var bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body as string ?? JsonConvert.SerializeObject(body, jsonSettings));
 			response.StatusCode = status;
 			response.ContentType = body is byte[] ? "application/pdf" : body is string s ? (s.StartsWith("<") ? "text/html; charset=utf-8" : "text/plain; charset=utf-8") : "application/json; charset=utf-8";
 			response.ContentLength64 = bytes.Length;
@@ -244,8 +244,8 @@ namespace DocuSignServer
 			var user = Caller(request);
 			if (parts[0] != Account.AccountId)
 				throw Error("USER_LACKS_MEMBERSHIP", "The UserID does not have a valid membership in this Account.");
-			var p = parts.Skip(1).ToArray();
-			var route = request.HttpMethod + " " + string.Join("/", p.Select((s, i) => i == 1 || (i == 3 && p[2] == "documents") ? "{}" : s));
+			var segments = parts.Skip(1).ToArray();
+			var route = request.HttpMethod + " " + string.Join("/", segments.Select((s, i) => i == 1 || (i == 3 && segments[2] == "documents") ? "{}" : s));
 			var query = request.QueryString;
 			switch (route)
 			{
@@ -254,20 +254,20 @@ namespace DocuSignServer
 				case "GET envelopes":
 					return ListStatusChanges(query);
 				case "GET envelopes/{}":
-					return View(Find(p[1]), (query["include"] ?? "").Contains("recipients"));
+					return View(Find(segments[1]), (query["include"] ?? "").Contains("recipients"));
 				case "PUT envelopes/{}":
-					return Update(Find(p[1]), JsonConvert.DeserializeObject<Envelope>(text));
+					return Update(Find(segments[1]), JsonConvert.DeserializeObject<Envelope>(text));
 				case "GET envelopes/{}/recipients":
-					return Find(p[1]).Envelope.Recipients;
+					return Find(segments[1]).Envelope.Recipients;
 				case "GET envelopes/{}/documents":
-					return ListDocuments(Find(p[1]));
+					return ListDocuments(Find(segments[1]));
 				case "GET envelopes/{}/documents/{}":
-					return GetDocument(Find(p[1]), p[3]);
+					return GetDocument(Find(segments[1]), segments[3]);
 				case "POST envelopes/{}/views/sender":
-					var draft = Find(p[1]);
+					var draft = Find(segments[1]);
 					if (draft.Envelope.Status != "created")
 						throw Error("ENVELOPE_INVALID_STATUS", "Invalid envelope status for this operation: " + draft.Envelope.Status + ".");
-					return new ViewUrl { Url = BaseUrl + "/people/sender?envelopeId=" + p[1] + "&send=1" };
+					return new ViewUrl { Url = BaseUrl + "/people/sender?envelopeId=" + segments[1] + "&send=1" };
 				case "GET signatureProviders":
 					return new AccountSignatureProviders { SignatureProviders = Account.SignatureProviders };
 				case "GET identity_verification":
@@ -287,7 +287,7 @@ namespace DocuSignServer
 
 		static JObject View(Stored stored, bool withRecipients)
 		{
-			var view = JObject.FromObject(stored.Envelope, JsonSerializer.Create(json));
+			var view = JObject.FromObject(stored.Envelope, JsonSerializer.Create(jsonSettings));
 			if (!withRecipients)
 				view.Remove("recipients");
 			return view;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the document-management server's client API (namespace MFilesAPI): the value types,
- * collections and enumerations that the vault application uses. Only the members it calls exist.
+ * collections and enumerations that the vault application uses. Only the members it calls, or that the stand-in vault itself reads, exist.
  */
 using System;
 using System.Collections;
@@ -230,7 +230,6 @@ namespace MFilesAPI
 	public class ObjectVersionWorkflowState
 	{
 		public PropertyValue Workflow { get; set; }
-		public PropertyValue State { get; set; }
 	}
 
 	public class Expression

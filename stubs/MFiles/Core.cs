@@ -40,7 +40,6 @@ namespace MFiles.VAF
 		public LicenseManagerBase License { get; set; } = new LicenseManagerBase<LicenseContentBase>();
 		public string EventSourceIdentifier => GetType().Assembly.GetName().Name;
 		public TaskManager TaskManager { get; protected set; }
-		public string AuthenticationData { get; private set; }
 
 		/// <summary>Read from appdef.xml beside the application's assembly.</summary>
 		public ApplicationDefinition ApplicationDefinition
@@ -91,7 +90,7 @@ namespace MFiles.VAF
 		}
 
 		public virtual void SetApplicationLicense(string license) { License?.Load(license, PermanentVault, false); }
-		public virtual void SetAuthenticationData(string authenticationData) { AuthenticationData = authenticationData; }
+		public virtual void SetAuthenticationData(string authenticationData) { }
 
 		/// <summary>Calls an application method and lets its own exception, not the reflection wrapper, reach the caller.</summary>
 		private object Invoke(MethodInfo method, object argument)
@@ -148,35 +147,35 @@ namespace MFiles.VAF.Core
 		/// </summary>
 		public bool ValidateConfigurationAttributes(Vault vault, TConfiguration configuration, out ValidationResultForValidation result)
 		{
-			var findings = new ValidationResultForValidation();
+			var validation = new ValidationResultForValidation();
 			Walk(configuration, (identifier, attribute, editor, name) =>
 			{
 				bool required = attribute?.Required == true || editor?.IsRequired == true;
 				if (identifier == null)
 				{
-					if (required && attribute?.AllowEmpty != true) findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, name, "A required setting is empty."));
+					if (required && attribute?.AllowEmpty != true) validation.Findings.Add(new ValidationFinding(ValidationFindingType.Error, name, "A required setting is empty."));
 					return;
 				}
 				if (!identifier.IsResolved)
 				{
-					findings.Findings.Add(new ValidationFinding(required ? ValidationFindingType.Error : ValidationFindingType.Warning, name, $"The {attribute?.Kind ?? MFIdentifierKind.PropertyDef} \"{identifier}\" was not found in the vault."));
+					validation.Findings.Add(new ValidationFinding(required ? ValidationFindingType.Error : ValidationFindingType.Warning, name, $"The {attribute?.Kind ?? MFIdentifierKind.PropertyDef} \"{identifier}\" was not found in the vault."));
 					return;
 				}
 				var types = (attribute as MFPropertyDefAttribute)?.Datatypes;
 				var def = vault.Store.PropertyDefs.FirstOrDefault(d => d.ID == identifier.ID);
 				if (types != null && def != null && !types.Contains(def.DataType))
-					findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, name, $"The property definition \"{identifier}\" has the data type {def.DataType}, which is not allowed here."));
+					validation.Findings.Add(new ValidationFinding(ValidationFindingType.Error, name, $"The property definition \"{identifier}\" has the data type {def.DataType}, which is not allowed here."));
 			}, (value, editor) =>
 			{
-				if (editor?.IsRequired == true && string.IsNullOrWhiteSpace(value)) findings.Findings.Add(new ValidationFinding(ValidationFindingType.Error, editor.Label, "A required setting is empty."));
+				if (editor?.IsRequired == true && string.IsNullOrWhiteSpace(value)) validation.Findings.Add(new ValidationFinding(ValidationFindingType.Error, editor.Label, "A required setting is empty."));
 			});
-			result = findings;
-			return !findings.Findings.Any(f => f.Type == ValidationFindingType.Error);
+			result = validation;
+			return !validation.Findings.Any(f => f.Type == ValidationFindingType.Error);
 		}
 
 		public bool IsValid(Vault vault) => Validate(vault).All(f => f.Type != ValidationFindingType.Error && f.Type != ValidationFindingType.Exception);
 
-		/// <summary>The attribute findings and the application's own, as the configuration page lists them.</summary>
+		/// <summary>The attribute findings and, when they hold no error, the application's own, as the configuration page lists them.</summary>
 		public List<ValidationFinding> Validate(Vault vault)
 		{
 			var findings = new List<ValidationFinding>();

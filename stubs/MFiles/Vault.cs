@@ -89,17 +89,17 @@ namespace MFilesAPI
 			properties.Set(copy);
 		}
 
-		/// <summary>The display text of a lookup: a value-list item, an object's title, a workflow or a state.</summary>
+		/// <summary>The display text of a lookup: a workflow, a state, a state transition, a class, an object's title or a value-list item.</summary>
 		internal string DisplayName(int propertyDef, int item)
 		{
 			if (propertyDef == 38) return Workflows.FirstOrDefault(w => w.ID == item)?.Name;
 			if (propertyDef == 39) return Workflows.SelectMany(w => w.States).FirstOrDefault(s => s.ID == item)?.Name;
 			if (propertyDef == 99) return Workflows.SelectMany(w => w.StateTransitions).FirstOrDefault(s => s.ID == item)?.Name;
 			if (propertyDef == 100) return Classes.FirstOrDefault(c => c.ID == item)?.Name;
-			int list = PropertyDefs.FirstOrDefault(d => d.ID == propertyDef)?.ValueList ?? -1;
-			var obj = Objects.FirstOrDefault(o => o.Type == list && o.ID == item);
+			int valueList = PropertyDefs.FirstOrDefault(d => d.ID == propertyDef)?.ValueList ?? -1;
+			var obj = Objects.FirstOrDefault(o => o.Type == valueList && o.ID == item);
 			if (obj != null) return obj.Latest.Properties.SearchForPropertyEx(0, true)?.TypedValue.DisplayValue;
-			return ValueListItems.FirstOrDefault(v => v.ValueListID == list && v.ID == item)?.Name;
+			return ValueListItems.FirstOrDefault(v => v.ValueListID == valueList && v.ID == item)?.Name;
 		}
 	}
 
@@ -321,8 +321,7 @@ namespace MFilesAPI
 			var properties = GetProperties(objVer);
 			return new ObjectVersionWorkflowState
 			{
-				Workflow = properties.SearchForPropertyEx(38, true) ?? new PropertyValue { PropertyDef = 38 },
-				State = properties.SearchForPropertyEx(39, true) ?? new PropertyValue { PropertyDef = 39 }
+				Workflow = properties.SearchForPropertyEx(38, true) ?? new PropertyValue { PropertyDef = 38 }
 			};
 		}
 	}

@@ -81,12 +81,12 @@ namespace MFilesServer
 
 		static void Run(string command, string rest)
 		{
-			var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+			var arguments = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 			switch (command)
 			{
 				case "help": Console.WriteLine(Help); break;
 				case "config":
-					var findings = app.SaveConfiguration(File.ReadAllText(Need(a, 1)[0]));
+					var findings = app.SaveConfiguration(File.ReadAllText(Need(arguments, 1)[0]));
 					Console.WriteLine(findings.Count == 0 ? "Saved. No findings." : "Saved. Findings:\n" + string.Join("\n", findings.Select(f => "  " + f.ToString().Replace("\n", "\n    "))));
 					break;
 				case "dashboard": Console.WriteLine(Readable(XElement.Parse(app.GetDashboardContent(Context()))).Trim()); break;
@@ -98,13 +98,13 @@ namespace MFilesServer
 					Console.WriteLine(ops.Directives.Count == 0 ? "No directives." : string.Join("\n", ops.Directives));
 					break;
 				case "license":
-					app.SetApplicationLicense(File.ReadAllText(Need(a, 1)[0]));
+					app.SetApplicationLicense(File.ReadAllText(Need(arguments, 1)[0]));
 					Console.WriteLine(app.License.ToString().Trim());
 					break;
 				case "transition":
-					Need(a, 2);
-					var id = Obj(a[0]);
-					var transition = store.Workflows.SelectMany(w => w.StateTransitions).FirstOrDefault(t => t.Alias == a[1] || t.ID.ToString() == a[1]) ?? throw new ArgumentException("No state transition " + a[1] + ".");
+					Need(arguments, 2);
+					var id = Obj(arguments[0]);
+					var transition = store.Workflows.SelectMany(w => w.StateTransitions).FirstOrDefault(t => t.Alias == arguments[1] || t.ID.ToString() == arguments[1]) ?? throw new ArgumentException("No state transition " + arguments[1] + ".");
 					var state = store.Find(id.Type, id.ID).Latest.Properties.SearchForPropertyEx(39, true)?.TypedValue.GetLookupID();
 					if (state != transition.FromState) throw new ArgumentException($"The state transition \"{transition.Name}\" does not start from the object's state.");
 					var move = new PropertyValue { PropertyDef = 99 };
@@ -112,21 +112,21 @@ namespace MFilesServer
 					CheckIn(id, move);
 					break;
 				case "set":
-					Need(a, 2);
+					Need(arguments, 2);
 					var parts = rest.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
 					CheckIn(Obj(parts[0]), Value(parts[1], parts.Length > 2 ? parts[2] : ""));
 					break;
 				case "call":
 					var call = rest.Split(' ', 2);
-					Console.WriteLine(user.ExtensionMethodOperations.ExecuteVaultExtensionMethod(Need(a, 1)[0], call.Length > 1 ? call[1] : ""));
+					Console.WriteLine(user.ExtensionMethodOperations.ExecuteVaultExtensionMethod(Need(arguments, 1)[0], call.Length > 1 ? call[1] : ""));
 					break;
 				case "login":
-					var account = store.LoginAccounts.FirstOrDefault(l => l.AccountName == Need(a, 1)[0]) ?? throw new ArgumentException("No login account " + a[0] + ".");
+					var account = store.LoginAccounts.FirstOrDefault(l => l.AccountName == Need(arguments, 1)[0]) ?? throw new ArgumentException("No login account " + arguments[0] + ".");
 					user = store.Session(account.AccountName);
 					Console.WriteLine($"Acting as {account.AccountName} ({account.FullName}, {account.EmailAddress}).");
 					break;
 				case "tasks":
-					var now = DateTime.UtcNow.AddMinutes(a.Length > 0 ? double.Parse(a[0], CultureInfo.InvariantCulture) : 0);
+					var now = DateTime.UtcNow.AddMinutes(arguments.Length > 0 ? double.Parse(arguments[0], CultureInfo.InvariantCulture) : 0);
 					Console.WriteLine($"Ran {app.TaskManager.RunDueTasks(now)} due task(s) at {now:yyyy-MM-dd HH:mm} UTC.");
 					foreach (var t in app.TaskManager.Tasks.Where(t => t.State == MFTaskState.MFTaskStateWaiting).OrderBy(t => t.ActivationTimeUtc))
 						Console.WriteLine($"  waiting: {t.TaskType} at {t.ActivationTimeUtc:yyyy-MM-dd HH:mm} UTC");
@@ -138,7 +138,7 @@ namespace MFilesServer
 					app.TaskManager.ReceiveBroadcast(key.QueueId, key.TaskType);
 					Console.WriteLine($"Received {key.TaskType} on {key.QueueId}.");
 					break;
-				case "show": Show(Obj(Need(a, 1)[0])); break;
+				case "show": Show(Obj(Need(arguments, 1)[0])); break;
 				default: Console.WriteLine($"Unknown command \"{command}\". Type \"help\" for the commands."); break;
 			}
 		}

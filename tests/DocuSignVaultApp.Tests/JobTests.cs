@@ -129,8 +129,8 @@ namespace DocuSignVaultApp.Tests
 			Assert.Equal(new[] { "MF_PD_DocuSign_Status", "MF_SC_DocuSign_Unsigned_SentForSigning" }, findings.Select(f => f.Reference));
 			Assert.Empty(host.App.SaveConfiguration(host.Config("config.json")));
 			Assert.Equal(2, host.App.TaskManager.SentBroadcasts.Count);
-			var carol = host.App.SaveConfiguration(host.Config("config.json", j => j["DocuSign_UserId"] = host.Server.Account.Users.Single(u => u.Email == "carol@example.com").UserId));
-			Assert.Contains(carol, f => f.Reference == "DocuSign User ID" && f.Description == "Authorization by login required.");
+			var carolFindings = host.App.SaveConfiguration(host.Config("config.json", j => j["DocuSign_UserId"] = host.Server.Account.Users.Single(u => u.Email == "carol@example.com").UserId));
+			Assert.Contains(carolFindings, f => f.Reference == "DocuSign User ID" && f.Description == "Authorization by login required.");
 		}
 
 		[Fact]

@@ -44,7 +44,7 @@ public class TokenProviderTests
 		var unusable = Token(60);
 		respond = id => requestThrows ? throw new InvalidOperationException() : unusable;
 		Func<DocuSignTokens> get = provider.GetIntegrationTokens;
-		if (secondsLeft > 120)
+		if (secondsLeft > DocuSignTokenProvider.MinimumValiditySeconds)
 			Assert.Same(current, get());
 		else if (requestThrows)
 			Assert.Throws<InvalidOperationException>(get);
@@ -55,9 +55,9 @@ public class TokenProviderTests
 	[Theory]
 	[InlineData(false)]
 	[InlineData(true)]
-	public void Reset_clears_the_cache_and_a_request_spanning_it_is_not_stored(bool user)
+	public void Reset_clears_the_cache_and_a_request_spanning_it_is_not_stored(bool userTokens)
 	{
-		Func<DocuSignTokens> get = user ? () => provider.GetUserTokens("someone") : provider.GetIntegrationTokens;
+		Func<DocuSignTokens> get = userTokens ? () => provider.GetUserTokens("someone") : provider.GetIntegrationTokens;
 		get();
 		provider.Reset();
 		respond = id => { provider.Reset(); return Token(3600); };
