@@ -2885,7 +2885,7 @@ namespace DocuSignVaultApp
                     }
 
                     // Unset aliases are stored as -1.
-                    var signer = new SignerPropId()
+                    var signerPropIds = new SignerPropId()
                     {
                         Name = signerGroup.nameAlias?.ID ?? -1,
                         Email = signerGroup.emailAlias?.ID ?? -1,
@@ -2894,11 +2894,11 @@ namespace DocuSignVaultApp
 
                     if (propertiesOfSigner.ContainsKey(workflowID))
                     {
-                        propertiesOfSigner[workflowID].Add(signerGroupID, signer);
+                        propertiesOfSigner[workflowID].Add(signerGroupID, signerPropIds);
                     }
                     else
                     {
-                        propertiesOfSigner.Add(workflowID, new Dictionary<int, SignerPropId>() { { signerGroupID, signer } });
+                        propertiesOfSigner.Add(workflowID, new Dictionary<int, SignerPropId>() { { signerGroupID, signerPropIds } });
                     }
 
                     // Authentication and signature type keep the first value seen for a group,
