@@ -1649,7 +1649,7 @@ namespace DocuSignVaultApp
                         }
                     }
 
-                    // Index passed to AddSigners. It advances for every configured group, empty or
+                    // Passed to AddSigners as the routing order. It advances for every configured group, empty or
                     // not, so a group's index equals its position in the configuration.
                     int routingOrder = 0;
                     MFDocuSignSigners mfSigners = new MFDocuSignSigners(Configuration);
